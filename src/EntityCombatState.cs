@@ -1,0 +1,11 @@
+/// <summary>
+/// Per-entity combat state; every field starts at zero or None.
+/// </summary>
+public class EntityCombatState
+{
+    public CombatSystem.StatusEffect currentStatus = CombatSystem.StatusEffect.None;
+    public float statusTimer = 0f;
+    public float statusStartTime = 0f;
+    public float lastDamageTime = 0f; // 纪录上一次承伤时间
+    public int combo = 0;
+}
