@@ -476,7 +476,7 @@ public partial class Enemy : CharacterBody2D
 		}
 
 		// Remember the state before Hurt so the enemy can return to it when Hurt ends.
-		if (newState == EnemyState.Hurt)
+		if (newState == EnemyState.Hurt && currentState != EnemyState.Hurt)
 		{
 			previousState = currentState;
 		}
@@ -538,7 +538,6 @@ public partial class Enemy : CharacterBody2D
 			animatedSprite.Visible = false;
 		}
 
-		SetPhysicsProcess(false);
 		Velocity = Vector2.Zero;
 	}
 

@@ -1169,8 +1169,7 @@ public partial class EnemySpawner : Node
             activeEnemies.Remove(enemy);
         }
         
-        // 延迟回收，避免在死亡动画过程中立即回收
-        GetTree().CreateTimer(1.0).Timeout += () => ReturnEnemyToPool(enemy);
+        // The enemy frees itself after EnemyDied, so it is not returned to the pool.
     }
     
     // 获取局内游戏时间（分钟）
@@ -1281,8 +1280,7 @@ public partial class EnemySpawner : Node
         
         // 额外检查：确保所有敌人节点都被清理
         var allEnemyNodes = GetTree().GetNodesInGroup("enemies");
-        // This sweeps enemies in the "enemies" group that are not tracked in either list. These
-        // include enemies still waiting on the delayed return after death.
+        // This sweeps enemies in the "enemies" group that are not tracked in either list.
         if (allEnemyNodes.Count > 0)
         {
             GD.Print($"Found {allEnemyNodes.Count} remaining enemy nodes, destroying them");

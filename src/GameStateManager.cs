@@ -924,8 +924,9 @@ public partial class GameStateManager : Node
             var health = FindHealthComponent(player);
             if (health != null)
             {
-                // Resets health, and the inventory step below empties the items, so a restart
-                // carries nothing over from the previous run.
+                // Resets health, and the inventory step below empties the items and puts back the
+                // account's owned ones, so a restart carries nothing else over from the previous
+                // run.
                 health.ResetToFull();
                 GD.Print("Applied initial player health: Full");
             }
@@ -935,6 +936,7 @@ public partial class GameStateManager : Node
             if (inventory != null)
             {
                 inventory.ClearInventory();
+                GameDataManager.Instance?.GetInventory().ForEach(item => inventory.AddToInventory(item, 1));
                 GD.Print("Applied initial player inventory: Empty");
             }
         }

@@ -7,6 +7,7 @@ public partial class HandleWeapon : Node2D
     [Export] private Node2D weaponSlot;
     private Node2D currentWeapon;
     private Godot.Collections.Dictionary currentWeaponData;
+    private BulletResource currentBullet;
 
     public override void _Ready()
     {
@@ -257,6 +258,10 @@ public partial class HandleWeapon : Node2D
         if (!weaponName.Contains("gun"))
             return null;
 
+        // A bullet chosen in the inventory (SetCurrentBullet) wins over the weapon's own.
+        if (currentBullet != null)
+            return currentBullet;
+
         // ‡∏•‡∏≠‡∏á‡∏î‡∏∂‡∏á bullet type ‡∏à‡∏≤‡∏Å weapon data ‡∏Å‡πà‡∏≠‡∏ô
         if (currentWeaponData?.ContainsKey("bullet_type") == true)
         {
@@ -268,6 +273,11 @@ public partial class HandleWeapon : Node2D
 
         // ‡∏ñ‡πâ‡∏≤‡πÑ‡∏°‡πà‡∏°‡∏µ bullet_type ‡πÉ‡∏ô‡∏ï‡∏±‡∏ß weapon data ‡πÉ‡∏´‡πâ‡∏•‡∏≠‡∏á‡∏´‡∏≤‡∏à‡∏≤‡∏Å game data manager ‡πÅ‡∏¢‡∏Å‡∏ï‡πà‡∏≤‡∏á‡∏´‡∏≤‡∏Å
         return SearchBulletFromGameData(weaponName);
+    }
+
+    public void SetCurrentBullet(BulletResource bullet)
+    {
+        currentBullet = bullet;
     }
 
     /// <summary>

@@ -10,6 +10,10 @@ public partial class Player : CharacterBody2D
     private PlayerCombatStateMachine combatStateMachine;
     private bool isMoving = false;
 
+    // HUD counts kills from this signal; BattleSystemIntegrator emits it when an enemy dies.
+    [Signal]
+    public delegate void enemy_defeatedEventHandler();
+
     /// <summary>
     /// With a multiplier of 1.5, this gives 1200 × 1.5 = 1800.
     /// </summary>
