@@ -30,40 +30,71 @@ public partial class AtlasTexture : Texture2D
 public partial class AudioStream : Resource
 {
     readonly double length;
+    bool? loops;
 
     // Stand-in: the loader passes the sound's length in seconds.
     public AudioStream(double length = 0) => this.length = length;
 
     public double GetLength() => length;
+
+    // Stand-in: Godot's Ogg/MP3 import option "loop" (off by default), read from the file's .import [params].
+    internal bool Loops => loops ??= File.Exists(ResourceLoader.Globalize(ResourcePath ?? "") + ".import")
+        && Regex.IsMatch(File.ReadAllText(ResourceLoader.Globalize(ResourcePath) + ".import"), @"^loop=true\s*$", RegexOptions.Multiline);
+
+    // Stand-in: moves a playback on; false once a stream that does not loop has reached its end.
+    internal bool Advance(ref double position, double delta) => (position += delta) < length || Loops;
 }
 
 public partial class AudioStreamPlayer : Node
 {
     [Signal] public delegate void FinishedEventHandler();
 
-    public AudioStream Stream { get; set; }
+    AudioStream stream;
+    double position;
+
+    // Setting a stream stops the playback, as Godot does.
+    public AudioStream Stream { get => stream; set { stream = value; Playing = false; } }
     public float VolumeDb { get; set; }
     public StringName Bus { get; set; } = "Master";
-    public bool Playing { get; set; }
+    public bool Playing { get; private set; }
 
-    public void Play(float fromPosition = 0f) => Playing = true;
+    public void Play(float fromPosition = 0f) => (Playing, position) = (stream != null, fromPosition);
     public void Stop() => Playing = false;
+
+    // Stand-in: the stream plays on the frame clock while the node can process; at its end Finished is emitted.
+    internal override void ProcessInternal(double delta)
+    {
+        if (!Playing || stream.Advance(ref position, delta)) return;
+        Playing = false;
+        EmitSignal(SignalName.Finished);
+    }
 }
 
 public partial class AudioStreamPlayer2D : Node2D
 {
     [Signal] public delegate void FinishedEventHandler();
 
-    public AudioStream Stream { get; set; }
+    AudioStream stream;
+    double position;
+
+    public AudioStream Stream { get => stream; set { stream = value; Playing = false; } }
     public float VolumeDb { get; set; }
     public float PitchScale { get; set; } = 1f;
     public float MaxDistance { get; set; } = 2000f;
     public float Attenuation { get; set; } = 1f;
     public StringName Bus { get; set; } = "Master";
-    public bool Playing { get; set; }
+    public bool Playing { get; private set; }
 
-    public void Play(float fromPosition = 0f) => Playing = true;
+    public void Play(float fromPosition = 0f) => (Playing, position) = (stream != null, fromPosition);
     public void Stop() => Playing = false;
+
+    // As AudioStreamPlayer's; the pitch scales the playback speed.
+    internal override void ProcessInternal(double delta)
+    {
+        if (!Playing || stream.Advance(ref position, delta * PitchScale)) return;
+        Playing = false;
+        EmitSignal(SignalName.Finished);
+    }
 }
 
 public static partial class AudioServer

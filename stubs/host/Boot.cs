@@ -1,6 +1,7 @@
 // Stand-in for Godot's runner: what Godot does when it opens project.godot. It starts the backend
 // stand-in, creates the [autoload] list under /root, builds the main scene and makes it current.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Godot;
 
@@ -15,6 +16,7 @@ public sealed class Boot : IDisposable
     public static Boot Start(BackendServer server = null)
     {
         ResetStatics();
+        Directory.SetCurrentDirectory(ResourceLoader.ProjectRoot = ProjectRoot());
         var boot = new Boot { Server = server ?? BackendServer.Start(), ownsServer = server == null };
         NetworkSettings.ExampleHostsTo = boot.Server.BaseUrl;
         boot.Tree = new SceneTree();
@@ -34,6 +36,9 @@ public sealed class Boot : IDisposable
         boot.Tree.RunFrame();
         return boot;
     }
+
+    /// <summary>The folder of project.godot, wherever the build output lies.</summary>
+    private static string ProjectRoot([CallerFilePath] string bootFile = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(bootFile), "../.."));
 
     /// <summary>The scripts' static Instance fields outlive a game; a new boot starts without them.</summary>
     private static void ResetStatics()
