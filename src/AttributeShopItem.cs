@@ -275,8 +275,8 @@ public partial class AttributeShopItem : Control
     private float CalculateCappedLinearGrowth(float baseValue, int level, Godot.Collections.Dictionary growthParams)
     {
         float factor = growthParams.ContainsKey("factor") ? (float)growthParams["factor"].AsDouble() : 1.0f;
-        float capValue = growthParams.ContainsKey("cap_value") ? (float)growthParams["cap_value"].AsDouble() : 1000f;
-        // The cap also applies when base_value alone is above cap_value, so the result can drop
+        float capValue = growthParams.ContainsKey("cap") ? (float)growthParams["cap"].AsDouble() : 1000f;
+        // The cap also applies when base_value alone is above cap, so the result can drop
         // below the base.
         return Math.Min(baseValue + (factor * (level - 1)), capValue);
     }

@@ -466,7 +466,7 @@ public partial class AudioManager : Node
         var tween = CreateTween();
         // The fade targets the plain music setting. The combat and health mixing takes over on the
         // next timer tick.
-        tween.TweenProperty(backgroundMusicPlayer, "volume_db", LinearToDb(musicVolume), fadeTime);
+        tween.TweenProperty(backgroundMusicPlayer, "volume_db", LinearToDb(musicVolume), fadeTime).From(-80f);
     }
 
     private void ApplyVolumeSettings()

@@ -326,6 +326,8 @@ public partial class ComprehensiveTestController : Node
         
         // Reset player state
         GameStateManager.Instance?.ResetPlayerToInitialState();
+        // The HUD's time, kills and coins start with the run, also when the player is not recreated
+        gameHUD?.StartGameSession();
         
         // Recreate pickup items
         RecreatePickupItems();

@@ -264,6 +264,10 @@ public partial class HUD : Control
     /// </summary>
     private void OnPlayerDied()
     {
+        // Health reports death again on each hit at 0; only the run's first death ends it and pays
+        if (!isGameActive)
+            return;
+
         GD.Print("HUD received player death signal");
 
         DestroyAllEnemies();

@@ -55,6 +55,7 @@ public partial class RewardSystem : Node
 
     private void SpawnPickupItem(PickupType type, Vector2 position)
     {
+        GD.Print($"RewardSystem: dropped {type} at {position}");
         // Items freed with their scene are skipped, so only live items come back from the pool.
         while (itemPool.Count > 0)
         {

@@ -49,7 +49,7 @@ public class AuthTests : TestGame
         Register("not-an-email");
         Tree.RunFrame();
         Assert.Equal("Please enter a valid email address!", Dialog.DialogText);
-        Assert.Equal(HttpClient.Status.Disconnected, Node<HttpRequest>("CanvasLayer/AuthUI/HTTPRequest").GetHttpClientStatus());
+        Assert.Equal(Godot.HttpClient.Status.Disconnected, Node<HttpRequest>("CanvasLayer/AuthUI/HTTPRequest").GetHttpClientStatus());
 
         Register(user + "@mail.example");
         RunUntil(() => AuthData.Instance.Username == user);

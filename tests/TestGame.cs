@@ -33,5 +33,18 @@ public abstract class TestGame : IDisposable
 
     protected T Node<T>(string path) where T : class => Main.GetNode<T>(path);
 
+    /// <summary>Registers a new account through the AuthUI form and waits until its game data has arrived.</summary>
+    protected void RegisterAndSignIn(string user)
+    {
+        const string form = "CanvasLayer/AuthUI/CenterContainer/VBoxContainer/";
+        Node<TabContainer>(form + "TabContainer").CurrentTab = 1;
+        Node<LineEdit>(form + "TabContainer/Register/UsernameRow/UsernameInput").Text = user;
+        Node<LineEdit>(form + "TabContainer/Register/EmailRow/EmailInput").Text = user + "@mail.example";
+        Node<LineEdit>(form + "TabContainer/Register/RegPasswordRow/RegPasswordInput").Text = "secret1";
+        Node<Button>(form + "ButtonContainer/RegisterButton").Click();
+        RunUntil(() => GameDataManager.Instance.GetGameData() != null);
+        Tree.RunSeconds(0.6);
+    }
+
     public void Dispose() => Boot.Dispose();
 }

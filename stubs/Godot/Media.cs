@@ -38,8 +38,10 @@ public partial class AudioStream : Resource
     public double GetLength() => length;
 
     // Stand-in: Godot's Ogg/MP3 import option "loop" (off by default), read from the file's .import [params].
-    internal bool Loops => loops ??= File.Exists(ResourceLoader.Globalize(ResourcePath ?? "") + ".import")
-        && Regex.IsMatch(File.ReadAllText(ResourceLoader.Globalize(ResourcePath) + ".import"), @"^loop=true\s*$", RegexOptions.Multiline);
+    internal bool Loops => loops ??= ResourcePath != "" && File.Exists(ImportFile)
+        && Regex.IsMatch(File.ReadAllText(ImportFile), @"^loop=true\s*$", RegexOptions.Multiline);
+
+    string ImportFile => ResourceLoader.Globalize(ResourcePath) + ".import";
 
     // Stand-in: moves a playback on; false once a stream that does not loop has reached its end.
     internal bool Advance(ref double position, double delta) => (position += delta) < length || Loops;

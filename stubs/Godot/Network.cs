@@ -45,6 +45,7 @@ namespace Godot
 
         public Error Request(string url, string[] customHeaders = null, HttpClient.Method method = HttpClient.Method.Get, string requestData = "")
         {
+            if (_busy != null) GD.PrintErr("ERROR: HTTPRequest is processing a request. Wait for completion or cancel it before attempting a new one.");
             if (_busy != null || !Uri.TryCreate(url, UriKind.Absolute, out _)) return Error.Failed;
             var msg = new HttpRequestMessage(new HttpMethod(method.ToString().ToUpperInvariant()), NetworkSettings.Map(url));
             if (!string.IsNullOrEmpty(requestData)) msg.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(requestData));
@@ -114,7 +115,7 @@ namespace Godot
         CancellationTokenSource _stop;
         Task _sending = Task.CompletedTask;
         readonly ConcurrentQueue<byte[]> _incoming = new();
-        volatile bool _ended;
+        volatile bool _ended, _connected;
         State _state = State.Closed;
 
         public Error ConnectToUrl(string url, TlsOptions tlsClientOptions = null)
@@ -123,13 +124,14 @@ namespace Godot
             Close();
             var ws = _ws = new ClientWebSocket();
             var stop = _stop = new CancellationTokenSource();
-            _ended = false;
+            _ended = _connected = false;
             _state = State.Connecting;
             Task.Run(async () =>
             {
                 try
                 {
                     await ws.ConnectAsync(NetworkSettings.Map(url), stop.Token);
+                    _connected = true;
                     var buffer = new byte[16384];
                     var message = new MemoryStream();
                     while (true)
@@ -156,6 +158,8 @@ namespace Godot
             while (_incoming.TryDequeue(out var packet)) Packets.Enqueue(packet);
             _state = _ended ? State.Closed : _ws.State switch
             {
+                // ClientWebSocket says Open a moment before ConnectAsync ends, while SendAsync still throws; Godot's OPEN can send.
+                _ when !_connected => State.Connecting,
                 WebSocketState.None or WebSocketState.Connecting => State.Connecting,
                 WebSocketState.Open => _state == State.Closing ? State.Closing : State.Open,
                 WebSocketState.CloseSent or WebSocketState.CloseReceived => State.Closing,

@@ -23,6 +23,7 @@ public partial class SceneTree : MainLoop
     public Node CurrentScene { get; set; }
     public bool Paused { get; set; }
     public bool QuitRequested { get; private set; }
+    internal double PhysicsDelta { get; private set; } = 1.0 / 60;
 
     public SceneTree()
     {
@@ -43,6 +44,7 @@ public partial class SceneTree : MainLoop
     public void RunFrame(double delta = 1.0 / 60)
     {
         Current = this;
+        PhysicsDelta = delta;
         Time.Clock += delta;
         Input.Frames++;
         Input.InFrame = true;
@@ -51,6 +53,7 @@ public partial class SceneTree : MainLoop
             while (posted.TryDequeue(out var action)) Report(action);
             Input.Flush(this);
             foreach (var n in Nodes()) if (n.physicsProcessing && Alive(n)) Report(() => n._PhysicsProcess(delta));
+            Area2D.Step(this);
             foreach (var n in Nodes())
             {
                 if (Alive(n)) n.ProcessInternal(delta);

@@ -149,6 +149,7 @@ public partial class PropertyTweener : Tweener
     readonly Variant final;
     readonly double duration;
     Variant initial;
+    Variant? from;
     bool needInitial;
 
     internal PropertyTweener(GodotObject target, string property, Variant final, double duration)
@@ -167,7 +168,7 @@ public partial class PropertyTweener : Tweener
         if (!IsInstanceValid(target)) { Done = true; return false; }
         if (needInitial && Elapsed + delta >= Delay)
         {
-            initial = target.Get(property);
+            initial = from ?? target.Get(property);
             needInitial = false;
         }
         return Run(ref delta, duration, w => target.Set(property, w >= 1 ? final : Lerp(initial, final, w)));
@@ -180,6 +181,12 @@ public partial class PropertyTweener : Tweener
     }
 
     public PropertyTweener SetEase(Tween.EaseType ease) => this;
+
+    public PropertyTweener From(Variant value)
+    {
+        from = value;
+        return this;
+    }
 }
 
 public partial class MethodTweener : Tweener

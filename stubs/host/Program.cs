@@ -1,13 +1,15 @@
 // Stand-in for Godot's runner: boots the game (Boot) and takes one typed command a line:
 // show, click PATH, type PATH TEXT, set PATH PROPERTY VALUE, key NAME, hold ACTION SECONDS,
-// wait SECONDS, quit. Between commands the game stands still.
+// wait SECONDS, restart (quit and start the game again on the same backend stand-in), quit. Between commands
+// the game stands still.
 using System.Diagnostics;
 using System.Globalization;
 using Godot;
 
-using var boot = Boot.Start();
+using var first = Boot.Start();
+var boot = first;
 var tree = boot.Tree;
-Console.WriteLine($"Backend stand-in at {boot.Server.BaseUrl}. Commands: show, click, type, set, key, hold, wait, quit");
+Console.WriteLine($"Backend stand-in at {boot.Server.BaseUrl}. Commands: show, click, type, set, key, hold, wait, restart, quit");
 string line;
 while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
 {
@@ -18,7 +20,11 @@ while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
         switch (words[0])
         {
             case "show": Show(boot.Main, ""); break;
-            case "click": boot.Main.GetNode<Button>(words[1]).Click(); tree.RunFrame(); break;
+            case "click":
+                var button = boot.Main.GetNode<Button>(words[1]);
+                if (button.IsVisibleInTree()) button.Click(); else Console.WriteLine($"{words[1]} is not visible");
+                tree.RunFrame();
+                break;
             case "type": boot.Main.GetNode<LineEdit>(words[1]).Text = line.Trim().Split(' ', 3)[2]; tree.RunFrame(); break;
             case "set": boot.Main.GetNode(words[1]).Set(words[2], ParseValue(words[3])); tree.RunFrame(); break;
             case "key": Key(words[1]); break;
@@ -29,6 +35,7 @@ while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
                 tree.RunFrame();
                 break;
             case "wait": RunRealTime(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+            case "restart": boot = Boot.Start(first.Server); tree = boot.Tree; break;
             case "quit": return;
             default: Console.WriteLine($"unknown command: {words[0]}"); break;
         }

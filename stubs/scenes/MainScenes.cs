@@ -71,6 +71,7 @@ public static partial class MainScenes
         Button(shop, "ShopIcon", "Shop", shop, "_on_shop_icon_pressed");
         var panel = Add<Panel>(shop, "ShopPanel");
         panel.Visible = false;
+        // MarginContainer / AttributesMargin are MarginContainers in a .tscn; a plain Control until the stand-in has one.
         var box = Add<VBoxContainer>(Add<Control>(panel, "MarginContainer"), "VBoxContainer");
         Add<Label>(Add<HBoxContainer>(box, "UserInfo"), "GemCount");
         var tabs = Add<TabContainer>(box, "TabContainer");

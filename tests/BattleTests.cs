@@ -1,0 +1,129 @@
+using Godot;
+using Xunit;
+
+/// <summary>Battle: enemies spawn around the player, chase and hit it, take hits through CombatSystem, die and are counted.</summary>
+public class BattleTests : TestGame
+{
+    private readonly List<float> spawnDistances = new();
+    private Player Player => Node<Player>("Player");
+    private Health Health => Node<Health>("Player/Health");
+    private EnemySpawner Spawner => BattleSystemIntegrator.Instance.GetEnemySpawner();
+    private float Distance(Enemy e) => e.GlobalPosition.DistanceTo(Player.GlobalPosition);
+    private static IEnumerable<string> Texts(Node node) =>
+        node.GetChildren().SelectMany(c => (c is Label l ? new[] { l.Text } : Array.Empty<string>()).Concat(Texts(c)));
+
+    private void StartGame()
+    {
+        AuthData.Instance.SetAuthData(new Godot.Collections.Dictionary { ["username"] = "tester", ["accessToken"] = "token" });
+        Tree.RunSeconds(0.6);
+        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+        Spawner.EnemySpawned += e => spawnDistances.Add(Distance(e));
+        Tree.RunSeconds(1.1);
+    }
+
+    // Runs frames until the condition holds, at most the given seconds of game time.
+    private void RunGameUntil(Func<bool> condition, double seconds)
+    {
+        for (int i = 0; i < seconds * 60 && !condition(); i++) Tree.RunFrame();
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public void AfterStartGameEnemiesAppearAroundThePlayerAndComeCloser()
+    {
+        StartGame();
+        var enemies = Spawner.GetActiveEnemies();
+        Assert.NotEmpty(enemies);
+        Assert.All(spawnDistances, d => Assert.True(d >= 150));
+        var before = enemies.ToDictionary(e => e, Distance);
+        Tree.RunSeconds(0.5);
+        Assert.Contains(enemies, e => Distance(e) < before[e] - 30);
+    }
+
+    [Fact]
+    public void AnEnemyInReachHitsThePlayerAndTheHudBarDrops()
+    {
+        StartGame();
+        RunGameUntil(() => Health.CurrentHealth < 100, 10);
+        Assert.Contains(Spawner.GetActiveEnemies(), e => Distance(e) <= e.attackRange * 1.2f);
+        var bar = Node<HealthBar>("CanvasLayer/GameHUD/HealthBarContainer/HealthBar");
+        Assert.Equal(Mathf.RoundToInt(Health.CurrentHealth), bar.GetCurrentHealth());
+        Tree.RunSeconds(0.3);
+        Assert.NotEqual("100/100", Node<Label>("CanvasLayer/GameHUD/HealthBarContainer/HealthBar/HealthLabel").Text);
+    }
+
+    [Fact]
+    public void HitsThroughCombatSystemShowDamageAndALethalOneKillsAndIsCounted()
+    {
+        StartGame();
+        var enemy = Spawner.GetActiveEnemies()[0];
+        float hp = enemy.currentHP;
+        var hit = CombatSystem.Instance.CalculateAttack(Player, enemy, 1);
+        CombatSystem.Instance.ApplyAttackResult(Player, enemy, hit);
+        Assert.True(enemy.currentHP < hp);
+        var number = Main.GetChildren().OfType<Label>().Single(l => l.Text == Mathf.RoundToInt(hit.damage).ToString());
+
+        CombatSystem.Instance.ApplyAttackResult(Player, enemy, CombatSystem.Instance.CalculateAttack(Player, enemy, 1000));
+        Assert.True(enemy.IsDead());
+        Tree.RunSeconds(1.1);
+        Assert.False(GodotObject.IsInstanceValid(enemy));
+        Assert.False(GodotObject.IsInstanceValid(number));
+
+        Health.TakeDamage(1000);
+        var stats = Texts(Main.GetChildren().OfType<GameOverUI>().Single());
+        Assert.Contains(stats, t => t.Contains("Enemies Defeated: 1\n"));
+        Assert.Contains(stats, t => t.Contains("Battle Bonus: 3 "));
+    }
+
+    [Fact]
+    public void TheMenuStopsSpawningAndEnemyMovementAndContinueResumesThem()
+    {
+        StartGame();
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
+        Tree.RunFrame();
+        var enemies = Spawner.GetActiveEnemies();
+        var positions = enemies.Select(e => e.GlobalPosition).ToList();
+        Tree.RunSeconds(5);
+        Assert.Equal(enemies, Spawner.GetActiveEnemies());
+        Assert.Equal(positions, enemies.Select(e => e.GlobalPosition));
+
+        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/ContinueGameButton").Click();
+        Tree.RunSeconds(0.5);
+        Assert.NotEqual(positions, enemies.Select(e => e.GlobalPosition));
+        RunGameUntil(() => Spawner.GetActiveEnemyCount() > enemies.Count, 5);
+    }
+
+    [Fact]
+    public void AKilledEnemyDiesOnceLeavesTheSpawnerAndNeverComesBackFromThePool()
+    {
+        StartGame();
+        var enemy = Spawner.GetActiveEnemies()[0];
+        int died = 0;
+        enemy.EnemyDied += _ => died++;
+        enemy.TakeDamage(10000);
+        Tree.RunSeconds(1.5);
+        Assert.Equal(1, died);
+        Assert.False(GodotObject.IsInstanceValid(enemy));
+        Assert.DoesNotContain(enemy, Spawner.GetActiveEnemies());
+
+        var spawned = new List<Enemy>();
+        Spawner.EnemySpawned += spawned.Add;
+        for (int x = -800; x <= 800; x += 200)
+            for (int y = -800; y <= 800; y += 200) Spawner.ForceSpawnEnemy(new Vector2(x, y));
+        Assert.True(spawned.Count > 20); // more than the pool held
+        Assert.All(spawned, e => Assert.True(GodotObject.IsInstanceValid(e) && !e.IsDead()));
+    }
+
+    [Fact]
+    public void AnEnemyHurtTwiceReturnsToItsEarlierState()
+    {
+        StartGame();
+        var enemy = Spawner.GetActiveEnemies().Where(e => e.GetCurrentState() == Enemy.EnemyState.Chase).MaxBy(Distance);
+        enemy.TakeDamage(1);
+        Tree.RunFrame();
+        enemy.TakeDamage(1);
+        Assert.Equal(Enemy.EnemyState.Hurt, enemy.GetCurrentState());
+        Tree.RunSeconds(0.5);
+        Assert.Equal(Enemy.EnemyState.Chase, enemy.GetCurrentState());
+    }
+}
