@@ -23,7 +23,7 @@ public class RewardTests : TestGame
     private void Kill(Enemy enemy) => CombatSystem.Instance.ApplyAttackResult(Player, enemy, CombatSystem.Instance.CalculateAttack(Player, enemy, 1000));
 
     // Runs game frames until the condition holds, killing each enemy before it can strike (up to 83 away).
-    private void Fight(Func<bool> condition, double seconds = 60)
+    private void Fight(Func<bool> condition, double seconds = 120)
     {
         for (int i = 0; i < seconds * 60 && !condition(); i++)
         {

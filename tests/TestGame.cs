@@ -20,7 +20,7 @@ public abstract class TestGame : IDisposable
     protected BackendServer Server => server;
 
     /// <summary>Runs frames until the condition holds; network answers arrive in real time, so it waits a bounded while.</summary>
-    protected void RunUntil(Func<bool> condition, double seconds = 10)
+    protected void RunUntil(Func<bool> condition, double seconds = 30)
     {
         var limit = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())

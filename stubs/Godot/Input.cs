@@ -77,7 +77,7 @@ public enum Key : long
 {
     Space = 32, Escape = 4194305, Enter = 4194309, KpEnter = 4194310,
     Left = 4194319, Up = 4194320, Right = 4194321, Down = 4194322,
-    A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+    A = 65, D = 68, J = 74, R = 82, S = 83, W = 87,
 }
 
 public partial class InputEvent : Resource { }

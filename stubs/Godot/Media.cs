@@ -33,9 +33,7 @@ public partial class AudioStream : Resource
     bool? loops;
 
     // Stand-in: the loader passes the sound's length in seconds.
-    public AudioStream(double length = 0) => this.length = length;
-
-    public double GetLength() => length;
+    internal AudioStream(double length = 0) => this.length = length;
 
     // Stand-in: Godot's Ogg/MP3 import option "loop" (off by default), read from the file's .import [params].
     internal bool Loops => loops ??= ResourcePath != "" && File.Exists(ImportFile)
@@ -49,8 +47,6 @@ public partial class AudioStream : Resource
 
 public partial class AudioStreamPlayer : Node
 {
-    [Signal] public delegate void FinishedEventHandler();
-
     AudioStream stream;
     double position;
 
@@ -63,12 +59,11 @@ public partial class AudioStreamPlayer : Node
     public void Play(float fromPosition = 0f) => (Playing, position) = (stream != null, fromPosition);
     public void Stop() => Playing = false;
 
-    // Stand-in: the stream plays on the frame clock while the node can process; at its end Finished is emitted.
+    // Stand-in: the stream plays on the frame clock while the node can process.
     internal override void ProcessInternal(double delta)
     {
         if (!Playing || stream.Advance(ref position, delta)) return;
         Playing = false;
-        EmitSignal(SignalName.Finished);
     }
 }
 
@@ -90,7 +85,7 @@ public partial class AudioStreamPlayer2D : Node2D
     public void Play(float fromPosition = 0f) => (Playing, position) = (stream != null, fromPosition);
     public void Stop() => Playing = false;
 
-    // As AudioStreamPlayer's; the pitch scales the playback speed.
+    // As AudioStreamPlayer's, and Finished is emitted at the end; the pitch scales the playback speed.
     internal override void ProcessInternal(double delta)
     {
         if (!Playing || stream.Advance(ref position, delta * PitchScale)) return;

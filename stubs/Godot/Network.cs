@@ -109,7 +109,7 @@ namespace Godot
     public partial class WebSocketPeer : PacketPeer
     {
         public enum State : long { Connecting = 0, Open = 1, Closing = 2, Closed = 3 }
-        public enum WriteMode : long { Text = 0, Binary = 1 }
+        public enum WriteMode : long { Binary = 1 }
 
         ClientWebSocket _ws;
         CancellationTokenSource _stop;
@@ -173,8 +173,7 @@ namespace Godot
         {
             if (_state != State.Open) return Error.Failed;
             var ws = _ws;
-            var type = writeMode == WriteMode.Text ? WebSocketMessageType.Text : WebSocketMessageType.Binary;
-            _sending = _sending.ContinueWith(_ => ws.SendAsync(message, type, true, CancellationToken.None)).Unwrap();
+            _sending = _sending.ContinueWith(_ => ws.SendAsync(message, WebSocketMessageType.Binary, true, CancellationToken.None)).Unwrap();
             return Error.Ok;
         }
 

@@ -8,7 +8,7 @@ namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public enum ProcessModeEnum { Inherit, Pausable, WhenPaused, Always, Disabled }
+    public enum ProcessModeEnum { Inherit, Always = 3, Disabled }
     public enum InternalMode { Disabled }
 
     static int serial;
@@ -74,7 +74,6 @@ public partial class Node : GodotObject
     void PropagateEnterTree(SceneTree t)
     {
         tree = t;
-        Report(_EnterTree);
         blocked++;
         foreach (var c in children.ToArray()) c.PropagateEnterTree(t);
         blocked--;
@@ -161,7 +160,7 @@ public partial class Node : GodotObject
         return (tree != null ? "/" : "") + string.Join("/", names);
     }
 
-    public Node GetParent() => parent;
+    internal Node GetParent() => parent;
     public T GetParent<T>() where T : class => (T)(object)parent;
     public Collections.Array<Node> GetChildren(bool includeInternal = false)
     {
@@ -211,7 +210,7 @@ public partial class Node : GodotObject
         if (queued || freed) return;
         queued = true;
         (tree ?? SceneTree.Current)?.QueueDelete(this);
-        if (tree == null && SceneTree.Current == null) Free();
+        if (tree == null && SceneTree.Current == null) FreeObject();
     }
 
     public void SetProcess(bool enable) => processing = enable;
@@ -237,16 +236,9 @@ public partial class Node : GodotObject
     internal bool CanProcess()
     {
         if (tree == null) return false;
-        var mode = ProcessModeEnum.Pausable;
         for (var n = this; n != null; n = n.parent)
-            if (n.ProcessMode != ProcessModeEnum.Inherit) { mode = n.ProcessMode; break; }
-        return mode switch
-        {
-            ProcessModeEnum.Always => true,
-            ProcessModeEnum.Disabled => false,
-            ProcessModeEnum.WhenPaused => tree.Paused,
-            _ => !tree.Paused,
-        };
+            if (n.ProcessMode != ProcessModeEnum.Inherit) return n.ProcessMode != ProcessModeEnum.Disabled;
+        return true;
     }
 
     // This node and its descendants in tree order.
@@ -259,7 +251,6 @@ public partial class Node : GodotObject
     public override string ToString() => name == "" ? base.ToString() : name + ":" + base.ToString();
 
     public virtual void _Ready() { }
-    public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
     public virtual void _Process(double delta) { }
     public virtual void _PhysicsProcess(double delta) { }

@@ -129,8 +129,6 @@ public partial class GodotObject : IDisposable
 
     public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance.freed;
 
-    public void Free() => FreeObject();
-
     internal virtual void FreeObject() => freed = true;
 
     public void Dispose() { }

@@ -1,4 +1,4 @@
-// Stands in for Godot's main loop: SceneTree (frames, pause, groups, timers, tweens, deferred calls, frees,
+// Stands in for Godot's main loop: SceneTree (frames, groups, timers, tweens, deferred calls, frees,
 // scene changes), SceneTreeTimer, MainLoop, Viewport, Window, Timer and Time (a clock that frames advance).
 using System;
 using System.Collections.Concurrent;
@@ -21,7 +21,6 @@ public partial class SceneTree : MainLoop
     public static SceneTree Current { get; private set; }
     public Window Root { get; } = new() { Name = "root" };
     public Node CurrentScene { get; set; }
-    public bool Paused { get; set; }
     public bool QuitRequested { get; private set; }
     internal double PhysicsDelta { get; private set; } = 1.0 / 60;
 
@@ -61,14 +60,13 @@ public partial class SceneTree : MainLoop
             }
             foreach (var t in timers.ToArray())
             {
-                if (Paused && !t.ProcessAlways) continue;
                 if ((t.TimeLeft -= delta) > 0) continue;
                 timers.Remove(t);
                 t.EmitSignal(SceneTreeTimer.SignalName.Timeout);
             }
             foreach (var t in tweens.ToArray()) if (!t.Step(delta)) tweens.Remove(t);
             FlushDeferred();
-            foreach (var n in deleteQueue.ToArray()) if (IsInstanceValid(n)) n.Free();
+            foreach (var n in deleteQueue.ToArray()) if (IsInstanceValid(n)) n.FreeObject();
             deleteQueue.Clear();
         }
         finally { Input.InFrame = false; }
@@ -106,7 +104,7 @@ public partial class SceneTree : MainLoop
 
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
-        var timer = new SceneTreeTimer { TimeLeft = timeSec, ProcessAlways = processAlways };
+        var timer = new SceneTreeTimer { TimeLeft = timeSec };
         timers.Add(timer);
         return timer;
     }
@@ -157,7 +155,6 @@ public partial class SceneTreeTimer : RefCounted
     [Signal] public delegate void TimeoutEventHandler();
 
     internal double TimeLeft;
-    internal bool ProcessAlways;
 }
 
 public partial class Viewport : Node

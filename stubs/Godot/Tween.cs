@@ -9,8 +9,6 @@ public partial class Tween : RefCounted
     public enum EaseType { Out = 1, InOut = 2 }
     public enum TransitionType { Cubic = 7 }
 
-    [Signal] public delegate void FinishedEventHandler();
-
     readonly Node bound;
     readonly List<List<Tweener>> steps = new();
     int step, loops = 1, loopsDone;
@@ -82,7 +80,6 @@ public partial class Tween : RefCounted
             if (++loopsDone == loops)
             {
                 dead = true;
-                EmitSignal(SignalName.Finished);
                 return false;
             }
             step = 0;

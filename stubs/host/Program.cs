@@ -40,7 +40,7 @@ while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
             default: Console.WriteLine($"unknown command: {words[0]}"); break;
         }
     }
-    catch (Exception e) when (e is IndexOutOfRangeException or FormatException or NullReferenceException or InvalidCastException)
+    catch (Exception e) when (e is IndexOutOfRangeException or FormatException or NullReferenceException or InvalidCastException or ArgumentException)
     {
         Console.WriteLine($"cannot do '{line}': {e.Message}");
     }
