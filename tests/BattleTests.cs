@@ -9,13 +9,10 @@ public class BattleTests : TestGame
     private Health Health => Node<Health>("Player/Health");
     private EnemySpawner Spawner => BattleSystemIntegrator.Instance.GetEnemySpawner();
     private float Distance(Enemy e) => e.GlobalPosition.DistanceTo(Player.GlobalPosition);
-    private static IEnumerable<string> Texts(Node node) =>
-        node.GetChildren().SelectMany(c => (c is Label l ? new[] { l.Text } : Array.Empty<string>()).Concat(Texts(c)));
 
     private void StartGame()
     {
-        AuthData.Instance.SetAuthData(new Godot.Collections.Dictionary { ["username"] = "tester", ["accessToken"] = "token" });
-        Tree.RunSeconds(0.6);
+        SignInWithToken();
         Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
         Spawner.EnemySpawned += e => spawnDistances.Add(Distance(e));
         Tree.RunSeconds(1.1);
@@ -70,7 +67,7 @@ public class BattleTests : TestGame
         Assert.False(GodotObject.IsInstanceValid(number));
 
         Health.TakeDamage(1000);
-        var stats = Texts(Main.GetChildren().OfType<GameOverUI>().Single());
+        var stats = LabelTexts(Main.GetChildren().OfType<GameOverUI>().Single());
         Assert.Contains(stats, t => t.Contains("Enemies Defeated: 1\n"));
         Assert.Contains(stats, t => t.Contains("Battle Bonus: 3 "));
     }

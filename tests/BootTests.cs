@@ -8,12 +8,6 @@ public class BootTests : TestGame
 
     private bool Shown(string path) => Node<CanvasItem>(path).Visible;
 
-    private void SignIn()
-    {
-        AuthData.Instance.SetAuthData(new Godot.Collections.Dictionary { ["username"] = "tester", ["accessToken"] = "token" });
-        Tree.RunSeconds(0.6);
-    }
-
     [Fact]
     public void BootShowsTheLoginScreenOnly()
     {
@@ -25,7 +19,7 @@ public class BootTests : TestGame
     [Fact]
     public void SignedInSwitchesToTheMainMenu()
     {
-        SignIn();
+        SignInWithToken();
         Assert.False(Shown("CanvasLayer/AuthUI"));
         Assert.True(Shown("CanvasLayer/MainMenuUI"));
     }
@@ -33,7 +27,7 @@ public class BootTests : TestGame
     [Fact]
     public void StartGameShowsTheRunAndEnablesBattle()
     {
-        SignIn();
+        SignInWithToken();
         Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
         Tree.RunSeconds(0.1);
         Assert.All(GameNodes, path => Assert.True(Shown(path)));
@@ -46,7 +40,7 @@ public class BootTests : TestGame
     [Fact]
     public void EscapePausesToTheMenuAndContinueResumes()
     {
-        SignIn();
+        SignInWithToken();
         Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
         Tree.RunSeconds(0.1);
         Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });

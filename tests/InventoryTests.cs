@@ -11,8 +11,7 @@ public class InventoryTests : TestGame
 
     private void StartRun()
     {
-        RegisterAndSignIn("i" + Guid.NewGuid().ToString("N")[..10]);
-        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+        StartRun("i" + Guid.NewGuid().ToString("N")[..10]);
         Tree.RunSeconds(0.1);
     }
 

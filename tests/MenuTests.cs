@@ -18,16 +18,7 @@ public class MenuTests : TestGame
         AudioManager.Instance.GetChildren().OfType<AudioStreamPlayer2D>().Any(p => p.Playing && p.Stream.ResourcePath.EndsWith(sound + ".wav"));
     private static float Bus(string name) => AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex(name));
 
-    private static IEnumerable<string> Texts(Node node) =>
-        node.GetChildren().SelectMany(c => (c is Label l ? new[] { l.Text } : []).Concat(Texts(c)));
-
-    private void Key(Key key)
-    {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        Tree.RunFrame();
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
-        Tree.RunFrame();
-    }
+    private void Key(Key key) => Boot.PressKey(key);
 
     /// <summary>Registers (or logs in) through the sign-in screen and waits for the account's game data.</summary>
     private void SignIn(bool register = true)
@@ -153,7 +144,7 @@ public class MenuTests : TestGame
         Assert.Equal(at, old.GlobalPosition);
         var over = Main.GetChildren().OfType<GameOverUI>().Single();
         Assert.True(over.Visible);
-        var labels = Texts(over).ToList();
+        var labels = LabelTexts(over).ToList();
         Assert.Contains(labels, t => t.StartsWith("Game Time: 00:02\nEnemies Defeated: 0\nDistance Moved:") && t.EndsWith("Coins Collected: 0"));
         Assert.Contains(labels, t => t.EndsWith("Total Earned: 1 💎"));
         Assert.Equal(101, GameDataManager.Instance.GetGemCount());

@@ -14,8 +14,7 @@ public class RewardTests : TestGame
 
     private void StartRun()
     {
-        RegisterAndSignIn("r" + Guid.NewGuid().ToString("N")[..10]);
-        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+        StartRun("r" + Guid.NewGuid().ToString("N")[..10]);
         Tree.RunSeconds(1.1);
     }
 

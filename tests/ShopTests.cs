@@ -16,8 +16,7 @@ public class ShopTests : TestGame
 
     private void SignInAndOpenShop()
     {
-        RegisterAndSignIn(user);
-        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+        StartRun(user);
         Tree.RunSeconds(0.1);
         Node<Button>("CanvasLayer/ShopUI/ShopIcon").Click();
         Tree.RunFrame();

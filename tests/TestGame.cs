@@ -46,5 +46,23 @@ public abstract class TestGame : IDisposable
         Tree.RunSeconds(0.6);
     }
 
+    /// <summary>Signs in with a token that only this client holds, as AuthData does after a login.</summary>
+    protected void SignInWithToken()
+    {
+        AuthData.Instance.SetAuthData(new Godot.Collections.Dictionary { ["username"] = "tester", ["accessToken"] = "token" });
+        Tree.RunSeconds(0.6);
+    }
+
+    /// <summary>Registers a new account and clicks Start Game.</summary>
+    protected void StartRun(string user)
+    {
+        RegisterAndSignIn(user);
+        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+    }
+
+    /// <summary>The texts of every Label below the node, in tree order.</summary>
+    protected static IEnumerable<string> LabelTexts(Node node) =>
+        node.GetChildren().SelectMany(c => (c is Label l ? new[] { l.Text } : []).Concat(LabelTexts(c)));
+
     public void Dispose() => Boot.Dispose();
 }

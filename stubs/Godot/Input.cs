@@ -39,8 +39,7 @@ public static class Input
             if (e is InputEventKey key)
                 foreach (var action in ActionKeys().Where(a => a.Value.Contains((long)key.Keycode)).Select(a => a.Key))
                     if (key.Pressed) ActionPress(action); else ActionRelease(action);
-            var nodes = new List<Node>();
-            tree.Root.Collect(nodes);
+            var nodes = tree.Nodes();
             nodes.Reverse();
             Viewport.InputHandled = false;
             foreach (var n in nodes)

@@ -134,8 +134,7 @@ public partial class Area2D : CollisionObject2D
     // compares what it overlaps now with the last step and emits exits, then entries (bodies, then areas).
     internal static void Step(SceneTree tree)
     {
-        var nodes = new List<Node>();
-        tree.Root.Collect(nodes);
+        var nodes = tree.Nodes();
         var objects = nodes.OfType<CollisionObject2D>().Where(o => o.InSpace).ToList();
         foreach (var area in nodes.OfType<Area2D>())
         {
@@ -239,8 +238,7 @@ public partial class PhysicsDirectSpaceState2D : GodotObject
     public Array<Dictionary> IntersectPoint(PhysicsPointQueryParameters2D parameters, int maxResults = 32)
     {
         var result = new Array<Dictionary>();
-        var nodes = new List<Node>();
-        SceneTree.Current?.Root.Collect(nodes);
+        var nodes = SceneTree.Current?.Nodes() ?? new List<Node>();
         foreach (var body in nodes.OfType<PhysicsBody2D>().Where(b => b.InSpace && (b.CollisionLayer & parameters.CollisionMask) != 0))
             foreach (var shape in body.Shapes().Where(s => result.Count < maxResults && CollisionObject2D.Touch(s.Shape, parameters.Position - s.GlobalPosition, new CircleShape2D { Radius = 0 })))
                 result.Add(new Dictionary { ["collider"] = body });

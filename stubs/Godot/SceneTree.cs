@@ -87,7 +87,8 @@ public partial class SceneTree : MainLoop
 
     static bool Alive(Node n) => IsInstanceValid(n) && n.CanProcess();
 
-    List<Node> Nodes()
+    // Every node of the tree, in tree order.
+    internal List<Node> Nodes()
     {
         var list = new List<Node>();
         Root.Collect(list);

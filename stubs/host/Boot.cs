@@ -49,6 +49,15 @@ public sealed class Boot : IDisposable
                     field.SetValue(null, null);
     }
 
+    /// <summary>Presses and releases a key, a frame each, as a user's key stroke.</summary>
+    public void PressKey(Key key)
+    {
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
+        Tree.RunFrame();
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
+        Tree.RunFrame();
+    }
+
     public void Dispose()
     {
         if (ownsServer) Server.DisposeAsync().AsTask().Wait();

@@ -27,7 +27,7 @@ while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
                 break;
             case "type": boot.Main.GetNode<LineEdit>(words[1]).Text = line.Trim().Split(' ', 3)[2]; tree.RunFrame(); break;
             case "set": boot.Main.GetNode(words[1]).Set(words[2], ParseValue(words[3])); tree.RunFrame(); break;
-            case "key": Key(words[1]); break;
+            case "key": boot.PressKey(Enum.Parse<Godot.Key>(words[1], true)); break;
             case "hold":
                 Input.ActionPress(words[1]);
                 RunRealTime(double.Parse(words[2], CultureInfo.InvariantCulture));
@@ -44,15 +44,6 @@ while (!tree.QuitRequested && (line = Console.ReadLine()) != null)
     {
         Console.WriteLine($"cannot do '{line}': {e.Message}");
     }
-}
-
-void Key(string name)
-{
-    var key = Enum.Parse<Godot.Key>(name, true);
-    Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-    tree.RunFrame();
-    Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
-    tree.RunFrame();
 }
 
 void RunRealTime(double seconds)

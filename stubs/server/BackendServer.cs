@@ -226,7 +226,7 @@ public sealed class BackendServer : IAsyncDisposable
             case "ping":
                 return new JsonObject { ["type"] = "pong" };
             case "auth":
-                conn.User = _access.TryGetValue(Str(m, "token"), out var t) && t.Expires > DateTime.UtcNow ? t.User : null;
+                conn.User = UserOfToken(Str(m, "token"));
                 return conn.User == null
                     ? new JsonObject { ["type"] = "auth", ["success"] = false, ["message"] = "Access token is invalid or expired" }
                     : new JsonObject { ["type"] = "auth", ["success"] = true, ["userId"] = _accounts[conn.User].Id, ["username"] = conn.User };
@@ -260,8 +260,10 @@ public sealed class BackendServer : IAsyncDisposable
     string UserOf(HttpContext c)
     {
         var h = c.Request.Headers.Authorization.ToString();
-        return h.StartsWith("Bearer ") && _access.TryGetValue(h[7..].Trim(), out var t) && t.Expires > DateTime.UtcNow ? t.User : null;
+        return h.StartsWith("Bearer ") ? UserOfToken(h[7..].Trim()) : null;
     }
+
+    string UserOfToken(string token) => _access.TryGetValue(token, out var t) && t.Expires > DateTime.UtcNow ? t.User : null;
 
     static string ProjectRoot() => new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() }
         .SelectMany(d => Ancestors(new DirectoryInfo(d)))
