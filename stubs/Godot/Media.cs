@@ -30,7 +30,7 @@ public partial class AtlasTexture : Texture2D
 public partial class AudioStream : Resource
 {
     readonly double length;
-    bool? loops;
+    private protected bool? loops;
 
     // Stand-in: the loader passes the sound's length in seconds.
     internal AudioStream(double length = 0) => this.length = length;
@@ -43,6 +43,14 @@ public partial class AudioStream : Resource
 
     // Stand-in: moves a playback on; false once a stream that does not loop has reached its end.
     internal bool Advance(ref double position, double delta) => (position += delta) < length || Loops;
+}
+
+public partial class AudioStreamOggVorbis : AudioStream
+{
+    internal AudioStreamOggVorbis(double length) : base(length) { }
+
+    // The import option "loop" gives the resource's starting value, as Godot's importer does.
+    public bool Loop { get => Loops; set => loops = value; }
 }
 
 public partial class AudioStreamPlayer : Node

@@ -76,7 +76,8 @@ public static class ResourceLoader
             : Path.GetExtension(file).ToLowerInvariant() switch
             {
                 ".png" => ReadPng(file),
-                ".wav" or ".ogg" => new AudioStream(SoundLength(File.ReadAllBytes(file))),
+                ".wav" => new AudioStream(SoundLength(File.ReadAllBytes(file))),
+                ".ogg" => new AudioStreamOggVorbis(SoundLength(File.ReadAllBytes(file))),
                 ".tres" => ReadTres(file),
                 ".cs" => new CSharpScript(),
                 _ => null,
