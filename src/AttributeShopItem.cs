@@ -2,7 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 
-public partial class AttributeShopItem : Control
+public partial class AttributeShopItem : Panel
 {
     private Label nameLabel;
     private Label levelLabel;

@@ -47,6 +47,7 @@ public partial class AudioManager : Node
     private AudioStreamPlayer backgroundMusicPlayer;
     private Dictionary<AudioBus, Queue<AudioStreamPlayer2D>> audioPlayerPools = new Dictionary<AudioBus, Queue<AudioStreamPlayer2D>>();
     private Dictionary<AudioBus, List<AudioStreamPlayer2D>> activeAudioPlayers = new Dictionary<AudioBus, List<AudioStreamPlayer2D>>();
+    private Dictionary<AudioStreamPlayer2D, AudioPriority> audioPriorities = new Dictionary<AudioStreamPlayer2D, AudioPriority>();
 
     private float combatIntensity = 0f;
     private float playerHealthRatio = 1f;
@@ -262,7 +263,8 @@ public partial class AudioManager : Node
 
         // When a pool is empty, a new player is created and added to the tree, so pools grow to
         // peak demand and never shrink.
-        return CreateAudioPlayer(bus);
+        CreateAudioPlayer(bus);
+        return audioPlayerPools[bus].Dequeue();
     }
 
     private void ReturnAudioPlayerToPool(AudioStreamPlayer2D player, AudioBus bus)
@@ -312,6 +314,7 @@ public partial class AudioManager : Node
         }
 
         activeAudioPlayers[bus].Add(player);
+        audioPriorities[player] = priority;
         player.Play();
     }
 
@@ -323,6 +326,7 @@ public partial class AudioManager : Node
         }
 
         var newMusic = audioCache[musicName];
+        if (newMusic is AudioStreamOggVorbis oggMusic) oggMusic.Loop = loop;
 
         // The new stream is assigned only in the fade-out callback, so the old track is heard
         // until its fade reaches -80 dB.
@@ -430,14 +434,16 @@ public partial class AudioManager : Node
         foreach (var kvp in activeAudioPlayers)
         {
             var listToRemove = kvp.Value;
-            if (listToRemove.Count > 0)
+            var lowPriorityPlayer = listToRemove.Find(p => audioPriorities[p] <= requiredPriority);
+            if (lowPriorityPlayer != null)
             {
-                listToRemove[0].Stop();
+                lowPriorityPlayer.Stop();
+                ReturnAudioPlayerToPool(lowPriorityPlayer, kvp.Key);
                 return true;
             }
         }
-        // Returns false only when no player is active anywhere. In that case the new sound is
-        // dropped.
+        // Returns false only when no active player has the new sound's priority or a lower one. In
+        // that case the new sound is dropped.
         return false;
     }
 
@@ -566,8 +572,9 @@ public partial class AudioManager : Node
         var audioManager = PlayerAttributeManager.Instance;
         if (audioManager != null)
         {
-            var playerStats = audioManager.GetCurrentHP();
-            var maxHealth = playerStats;
+            var health = IsInstanceValid(audioListener) ? audioListener.GetNodeOrNull<Health>("Health") : null;
+            var playerStats = health?.CurrentHealth ?? audioManager.GetCurrentHP();
+            var maxHealth = health?.MaxHealth ?? audioManager.GetCurrentMaxHP();
             playerHealthRatio = playerStats / maxHealth;
 
             if (playerHealthRatio < 0.3f)
@@ -664,6 +671,7 @@ public partial class AudioManager : Node
             foreach (var player in list.ToArray())
             {
                 player.Stop();
+                ReturnAudioPlayerToPool(player, kvp.Key);
             }
         }
     }

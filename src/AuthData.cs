@@ -144,12 +144,18 @@ public partial class AuthData : Node
         string jsonData = Json.Stringify(requestData);
         string[] headers = new string[] { "Content-Type: application/json" };
         
-        refreshHttpRequest.Request(
+        var error = refreshHttpRequest.Request(
             url,
             headers,
             HttpClient.Method.Post,
             jsonData
         );
+        if (error != Error.Ok)
+        {
+            isRefreshing = false;
+            EmitSignal("TokenRefreshFailed", $"Request failed: {error}");
+            return false;
+        }
         
         return true;
     }

@@ -19,6 +19,8 @@ public partial class CoinCounter : Control
     private Texture2D coinAnimationTexture;
     private Tween countTween;
     private Tween iconTween;
+    private Vector2? iconRestScale;
+    private Color? labelRestColor;
     private const int ANIMATION_FRAMES = 12; // 12帧动画
     private const float FRAME_DURATION = 0.1f; // 每帧持续时间
     private int currentFrame = 0;
@@ -179,8 +181,9 @@ public partial class CoinCounter : Control
     public void ResetCoins()
     {
         currentCoins = 0;
-        // The label is set directly with no roll. A count tween that is still running keeps
-        // writing its old values afterwards.
+        // The label is set directly with no roll. A count tween that is still running is stopped
+        // first, so it cannot write its old values afterwards.
+        countTween?.Kill();
         UpdateCoinDisplay();
     }
 
@@ -272,7 +275,7 @@ public partial class CoinCounter : Control
         if (coinIcon != null)
         {
             // 金币图标缩放动画
-            Vector2 originalScale = coinIcon.Scale;
+            Vector2 originalScale = iconRestScale ??= coinIcon.Scale;
 
             Tween effectTween = CreateTween();
             // Running the tweens in parallel makes both start together. The delay on the second
@@ -290,7 +293,7 @@ public partial class CoinCounter : Control
         if (coinLabel != null)
         {
             // 数字颜色闪烁
-            Color originalColor = coinLabel.Modulate;
+            Color originalColor = labelRestColor ??= coinLabel.Modulate;
             Color flashColor = Colors.Yellow;
 
             Tween colorTween = CreateTween();

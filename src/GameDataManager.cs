@@ -537,6 +537,7 @@ public partial class GameDataManager : Node
                             string id = idValue.AsString();
                             if (id == bulletId)
                             {
+                                if (bulletDict.ContainsKey("own") && bulletDict["own"].AsBool()) return;
                                 bulletDict["own"] = true;
                                 GD.Print($"Bullet {bulletId} marked as owned");
                                 
@@ -629,6 +630,7 @@ public partial class GameDataManager : Node
                     else
                     {
                         GD.Print("Attribute " + attributeName + " already at max level");
+                        AddGems(cost);
                         return false;
                     }
                 }
@@ -637,6 +639,7 @@ public partial class GameDataManager : Node
         
         GD.PrintErr("Attribute " + attributeName + " not found");
         GD.Print("Available attributes: " + (_attributes != null ? string.Join(", ", _attributes.Keys) : "null"));
+        AddGems(cost);
         return false;
     }
     

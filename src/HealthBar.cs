@@ -21,6 +21,7 @@ public partial class HealthBar : Control
 	private Tween healthTween;              // 生命值变化动画
 	private bool isWarning = false;         // 是否为警告状态
 	private Tween warningTween;             // 警告闪烁动画
+	private Vector2? restPosition;
 	#endregion
 	
 	/// <summary>
@@ -129,9 +130,9 @@ public partial class HealthBar : Control
 		// 如果是减血，添加震动效果
 		if (toHealth < fromHealth)
 		{
-			// The shake is measured from the position at the moment of damage and always ends back
-			// on it.
-			Vector2 startPos = Position;
+			// The shake is measured from the bar's resting position (where it stood at the first
+			// damage) and always ends back on it, also when a new hit cuts a shake short.
+			Vector2 startPos = restPosition ??= Position;
 			healthTween.TweenMethod(
 				Callable.From<Vector2>((pos) => { Position = pos; }), 
 				startPos,

@@ -1,7 +1,7 @@
 using Godot;
 using System;
 
-public partial class WeaponShopItem : Control
+public partial class WeaponShopItem : Panel
 {
     [Signal]
     public delegate void WeaponPurchasedEventHandler(string weaponId, int cost);

@@ -102,9 +102,10 @@ public partial class WebSocketClient : Node
                     break;
                     
                 case WebSocketPeer.State.Closed:
-                    if (_isConnected)
+                    if (_isConnected || _isConnecting)
                     {
                         _isConnected = false;
+                        _isConnecting = false;
                         _isAuthenticated = false;
                         OnDisconnected();
                     }
@@ -384,12 +385,12 @@ public partial class WebSocketClient : Node
         // 临时连接AuthData的信号
         if (!AuthData.Instance.IsConnected(AuthData.SignalName.TokenRefreshed, new Callable(this, nameof(OnTokenRefreshed))))
         {
-            AuthData.Instance.TokenRefreshed += OnTokenRefreshed;
+            AuthData.Instance.Connect(AuthData.SignalName.TokenRefreshed, new Callable(this, nameof(OnTokenRefreshed)));
         }
         
         if (!AuthData.Instance.IsConnected(AuthData.SignalName.TokenRefreshFailed, new Callable(this, nameof(OnTokenRefreshFailed))))
         {
-            AuthData.Instance.TokenRefreshFailed += OnTokenRefreshFailed;
+            AuthData.Instance.Connect(AuthData.SignalName.TokenRefreshFailed, new Callable(this, nameof(OnTokenRefreshFailed)));
         }
 
         // 尝试刷新token

@@ -102,4 +102,32 @@ public class AuthTests : TestGame
         WebSocketClient.Instance.SyncGameDataToServer();
         RunUntil(() => (int)Server.GameDataOf(user)["gem_cnt"] == 150);
     }
+
+    [Fact]
+    public void AConnectionRejectedBeforeOpenIsTriedAgain()
+    {
+        SignedIn();
+        var client = WebSocketClient.Instance;
+        string url = client.ServerUrl;
+        client.Disconnect();
+        client.ServerUrl = url + "/missing"; // the server rejects the handshake
+        client.Connect();
+        RunUntil(() => client.GetConnectionStatus() == "Disconnected", 10);
+        client.ServerUrl = url;
+        RunUntil(() => client.IsAuthenticated(), 10);
+    }
+
+    [Fact]
+    public void ARefreshRequestThatCannotStartFailsAndTheNextRefreshCanStart()
+    {
+        var auth = AuthData.Instance;
+        auth.SetAuthData(new Godot.Collections.Dictionary { ["accessToken"] = "a", ["refreshToken"] = "r", ["refreshExpiresAt"] = "2099-01-01T00:00:00Z" });
+        string url = auth.Get("BaseUrl").AsString(), failure = null;
+        auth.TokenRefreshFailed += error => failure = error;
+        auth.Set("BaseUrl", "api.game-server.example/api/auth"); // no scheme: HttpRequest refuses the URL
+        Assert.False(auth.RefreshAccessToken());
+        Assert.NotNull(failure);
+        auth.Set("BaseUrl", url);
+        Assert.True(auth.RefreshAccessToken());
+    }
 }

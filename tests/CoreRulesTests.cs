@@ -83,6 +83,16 @@ public class CoreRulesTests : TestGame
     }
 
     [Fact]
+    public void AnUpgradeRefusedAtMaxLevelOrForAMissingAttributeKeepsTheGems()
+    {
+        var data = GameDataManager.Instance;
+        data.SetGameData(Data("""{"gem_cnt": 50, "asprite_attr": {"attributes": {"atk": {"current_level": 3, "max_level": 3, "base_value": 10}}}}"""));
+        Assert.False(data.UpgradeAttribute("atk", 20));
+        Assert.False(data.UpgradeAttribute("crit", 20));
+        Assert.Equal(50, data.GetGemCount());
+    }
+
+    [Fact]
     public void InventoryCapacityCountsAStackOnceAndEachSingleItem()
     {
         var inventory = Node<Inventory>("Player/Inventory");

@@ -195,4 +195,50 @@ public class MenuTests : TestGame
         Tree.RunSeconds(0.1);
         Assert.False(Sounding("monster_hurt") || Sounding("monster_death"));
     }
+
+    private int SoundsPlaying => AudioManager.Instance.GetChildren().OfType<AudioStreamPlayer2D>().Count(p => p.Playing);
+
+    [Fact]
+    public void SoundsPastTheIdlePoolEachGetAPlayerAndTheCapHoldsTheirNumber()
+    {
+        var audio = AudioManager.Instance;
+        for (int i = 0; i < 8; i++) audio.PlaySFX("coin");
+        Assert.Equal(8, SoundsPlaying);
+        for (int i = 0; i < audio.maxConcurrentSounds; i++) audio.PlaySFX("coin");
+        Assert.Equal(audio.maxConcurrentSounds, SoundsPlaying);
+    }
+
+    [Fact]
+    public void SoundsStoppedByStopAllSfxNoLongerCountAgainstTheCap()
+    {
+        var audio = AudioManager.Instance;
+        for (int i = 0; i < audio.maxConcurrentSounds; i++) audio.PlaySFX("player_hurt", default, 1f, 1f, AudioManager.AudioPriority.High);
+        audio.StopAllSFX();
+        audio.PlaySFX("coin");
+        Assert.True(Sounding("coin"));
+    }
+
+    [Fact]
+    public void LowHealthLowersTheMusic()
+    {
+        AudioManager.Instance.PlayBackgroundMusic("game_bgm");
+        Tree.RunSeconds(2.1);
+        float full = Music.VolumeDb;
+        Node<Health>("Player/Health").TakeDamage(80);
+        Tree.RunSeconds(0.2);
+        Assert.Equal(full + Mathf.LinearToDb(0.7f), Music.VolumeDb, 2);
+    }
+
+    [Fact]
+    public void CoinsGainedDuringTheGainEffectLeaveTheCounterAsItWas()
+    {
+        const string counter = Hud + "CoinCounterContainer/CoinCounter/";
+        var coins = Node<CoinCounter>(counter[..^1]);
+        coins.AddCoins(1);
+        Tree.RunSeconds(0.05);
+        coins.AddCoins(1);
+        Tree.RunSeconds(1);
+        Assert.Equal(Vector2.One, Node<TextureRect>(counter + "CoinIcon").Scale);
+        Assert.Equal(Colors.White, Node<Label>(counter + "CoinLabel").Modulate);
+    }
 }
