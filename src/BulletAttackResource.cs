@@ -1,7 +1,7 @@
 using Godot;
 
 /// <summary>
-/// Magazine settings of a BullitAttack gun, which recognises it by its ResourceName.
+/// Magazine settings of a BullitAttack gun, which recognises it by its type.
 /// </summary>
 [GlobalClass]
 public partial class BulletAttackResource : Resource

@@ -124,6 +124,7 @@ public partial class BullitAttack : Node2D
         GetTree().Root.AddChild(flash);
         flash.Visible = true;
         flash.Play();
+        flash.AnimationFinished += flash.QueueFree;
     }
 
     private void OnAttackStarted()
@@ -145,9 +146,9 @@ public partial class BullitAttack : Node2D
             return;
         }
         
-        // Matches on ResourceName, so any other name leaves maxAttacks at its previous value, zero
-        // if never set.
-        if (Option.ResourceName == "BulletAttackResource")
+        // Matches on the resource's type, whatever its ResourceName; any other resource leaves
+        // maxAttacks at its previous value, zero if never set.
+        if (Option is BulletAttackResource)
         {
             InitBullitOption();
         }

@@ -130,8 +130,8 @@ public partial class CombatSystem : Node
         float randomFactor = (float)GD.RandRange(0.9f, 1.1f);
         damage *= randomFactor;
         
-        // 确保最小伤害
-        result.damage = Mathf.Max(1, damage);
+        // 确保最小伤害 (an invulnerable target takes none)
+        result.damage = targetStatus == StatusEffect.Invulnerable ? 0f : Mathf.Max(1, damage);
         
         // 计算击退力量
         result.knockbackForce = CalculateKnockback(attacker, target, result.damage);
@@ -148,8 +148,9 @@ public partial class CombatSystem : Node
     /// </summary>
     public void ApplyAttackResult(Node attacker, Node target, AttackResult result)
     {
-        // 应用伤害
-        ApplyDamage(target, result.damage);
+        // 应用伤害 (none on an invulnerable target, whose TakeDamage would still take one)
+        if (result.damage > 0)
+            ApplyDamage(target, result.damage);
         
         // 应用击退
         if (result.knockbackForce.Length() > 0)
@@ -430,9 +431,11 @@ public partial class CombatSystem : Node
     {
         if (target is CharacterBody2D body)
         {
-            // Knockback overwrites whatever status the target had, including a stun applied just
-            // after in ApplyAttackResult, since only one status is stored per entity.
-            ApplyStatusEffect(target, StatusEffect.Knockback, 0.5f);
+            // Knockback overwrites whatever status the target had but Invulnerable and Vulnerable,
+            // including a stun applied just after in ApplyAttackResult, since only one status is
+            // stored per entity.
+            if (GetEntityStatus(target) is not (StatusEffect.Invulnerable or StatusEffect.Vulnerable))
+                ApplyStatusEffect(target, StatusEffect.Knockback, 0.5f);
             // Velocity is added to, not set, so repeated hits in one frame stack their pushes.
             body.Velocity += knockbackForce;
         }

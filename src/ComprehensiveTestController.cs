@@ -835,7 +835,7 @@ public partial class ComprehensiveTestController : Node
                         pickup = pickupNode;
                         
                         // A failure while loading the potion leaves the pickup in place but
-                        // without an item, and it is still referenced and hidden.
+                        // without an item, and it is still referenced and shown.
                         try
                         {
                             // Create and set the inventory item resource for pickup to work properly
@@ -858,8 +858,8 @@ public partial class ComprehensiveTestController : Node
                             GD.PrintErr("Failed to set pickup item resource: " + itemEx.Message);
                         }
                         
-                        // Hide pickup initially (UpdateUIVisibility will make it visible when needed)
-                        pickup.Visible = false;
+                        // As UpdateUIVisibility sets it; the switch to InGame has already run
+                        pickup.Visible = currentState == GameState.InGame;
                         
                         GD.Print($"Successfully recreated pickup at position: {pickupNode.Position}");
                     }

@@ -452,8 +452,6 @@ public partial class Enemy : CharacterBody2D
 
 	private void UpdateDeathState(double delta)
 	{
-		stateTimer += (float)delta;
-
 		if (!isDead)
 		{
 			isDead = true;
@@ -547,7 +545,8 @@ public partial class Enemy : CharacterBody2D
 
 		string animName = GetAnimationForState();
 
-		if (animatedSprite.Animation != animName)
+		// A finished animation (an attack picked twice in a row) is played again.
+		if (animatedSprite.Animation != animName || !animatedSprite.IsPlaying())
 		{
 			animatedSprite.Stop();
 			animatedSprite.Play(animName);

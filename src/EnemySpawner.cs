@@ -22,6 +22,7 @@ public partial class EnemySpawner : Node
     private HUD gameHUD;
     private SessionTimer sessionTimer;
     private float lastSpawnTime = 0f;
+    private float lastIntervalUpdateTime = 0f;
     private float spawnInterval;
     private bool isSpawningEnabled = false;
     
@@ -366,11 +367,11 @@ public partial class EnemySpawner : Node
         UpdateDensityGrid();
         
         // 根据游戏时间动态调整生成策略
-        if (GetGameTimeMinutes() - lastSpawnTime >= 1.0f)
+        if (GetGameTimeMinutes() - lastIntervalUpdateTime >= 1.0f)
         {
             // The interval is recomputed at most once per in-game minute, not every frame.
             UpdateSpawnInterval();
-            lastSpawnTime = GetGameTimeMinutes();
+            lastIntervalUpdateTime = GetGameTimeMinutes();
         }
     }
     
@@ -383,6 +384,7 @@ public partial class EnemySpawner : Node
         {
             isSpawningEnabled = true;
             lastSpawnTime = GetGameTimeMinutes(); // 从当前时间开始计时
+            lastIntervalUpdateTime = -1f; // the interval is recomputed on the next frame
             // 开始生成敌人
         }
         else if (sessionTimer != null && !sessionTimer.IsRunning && isSpawningEnabled)
@@ -1001,8 +1003,6 @@ public partial class EnemySpawner : Node
         {
             float currentTime = GetGameTimeMinutes();
             // Elapsed minutes times 60 gives seconds, which are compared with spawnInterval.
-            // lastSpawnTime is also moved forward once a minute in _Process, so both paths restart
-            // this count.
             if ((currentTime - lastSpawnTime) * PlayerMoveThreshold >= spawnInterval)
             {
                 // 时间驱动的生成
@@ -1308,6 +1308,7 @@ public partial class EnemySpawner : Node
     {
         isSpawningEnabled = true;
         lastSpawnTime = GetGameTimeMinutes();
+        lastIntervalUpdateTime = -1f;
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ public partial class HandleWeapon : Node2D
 
     /// <summary>
     /// Takes ownership of the passed node: any weapon already in the slot is unequipped and freed
-    /// first, and on a null node or missing slot nothing changes.
+    /// first, and on a null node, a missing slot or the node already equipped nothing changes.
     /// </summary>
     public void EquipWeapon(Node2D weapon)
     {
@@ -34,6 +34,9 @@ public partial class HandleWeapon : Node2D
             GD.PrintErr("❌ WeaponSlot is null, cannot equip weapon");
             return;
         }
+
+        if (weapon == currentWeapon)
+            return;
 
         // Remove current weapon if any
         UnequipWeapon();
@@ -162,6 +165,10 @@ public partial class HandleWeapon : Node2D
         // ‡∏ï‡∏£‡∏ß‡∏à‡∏™‡∏≠‡∏ö‡πÅ‡∏ö‡∏ö‡∏ï‡∏£‡∏á‡∏ï‡∏±‡∏ß‡∏Å‡πà‡∏≠‡∏ô
         if (nameClean == idClean)
             return true;
+
+        // A gun node only matches a gun id and any other node only a non-gun id.
+        if (nameClean.Contains("gun") != idClean.Contains("gun"))
+            return false;
             
         // ‡∏•‡∏ö prefix ‡∏ó‡∏µ‡πà‡πÑ‡∏°‡πà‡∏™‡∏≥‡∏Ñ‡∏±‡∏ç
         nameClean = nameClean.Replace("gun ", "").Replace("weapon_", "").Replace("_", " ").Trim();

@@ -25,8 +25,9 @@ public partial class PickupItem : Area2D
         // 创建并添加子节点
         sprite = new Sprite2D();
         // The sprite is created deferred, so it is still null if Initialize runs in the same frame
-        // as _Ready. The null checks then skip tinting and scaling.
+        // as _Ready. The null checks then skip tinting and scaling; the tint is applied here.
         AddChild(sprite);
+        UpdateAppearance();
 
         collisionShape = new CollisionShape2D();
         var shape = new RectangleShape2D();
@@ -67,9 +68,10 @@ public partial class PickupItem : Area2D
 
         // 清除之前的状态
         isMagnetized = false;
-        // Value is reset after Initialize, and Initialize never calls SetValue, so a reused coin
-        // keeps its old sprite scale.
+        // Value is reset after Initialize, and Initialize never calls SetValue, so the old sprite
+        // scale is reset here too.
         value = 1;
+        if (sprite != null) sprite.Scale = Vector2.One;
     }
 
     /// <summary>
@@ -107,7 +109,7 @@ public partial class PickupItem : Area2D
             // target.
             var speed = 200f + 300f / Mathf.Max(GlobalPosition.DistanceTo(magnetTarget), 1f);
 
-            GlobalPosition += direction * speed * (float)delta;
+            GlobalPosition += direction * Mathf.Min(speed * (float)delta, GlobalPosition.DistanceTo(magnetTarget));
         }
     }
 

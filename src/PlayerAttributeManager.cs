@@ -228,14 +228,18 @@ public partial class PlayerAttributeManager : Node
 
     private void ResetAttributesToBase()
     {
-        // Without loaded base data this is a no-op, so weapon multipliers then compound on the
-        // current values each time one is equipped.
+        // Without loaded base data the defaults are the base, so weapon multipliers never
+        // compound on the current values.
         if (_baseAttributes != null)
         {
             // Parses a fresh copy of the base data so the weapon multipliers applied afterwards
             // start from unmodified values, not from the previous weapon's results.
             _attributeData = DeepCopyAttributes(_baseAttributes);
             ParseAttributeValues();
+        }
+        else
+        {
+            SetDefaultAttributes();
         }
     }
 
@@ -330,6 +334,9 @@ public partial class PlayerAttributeManager : Node
 
     private void FindPlayerComponents()
     {
+        // References to an earlier player are dropped; they are set again once a player is found.
+        _player = null;
+        _health = null;
         var currentScene = GetTree().CurrentScene;
         if (currentScene != null)
         {

@@ -41,7 +41,7 @@ public partial class PlayerCombatStateMachine : Node
     private float stateDuration = 0f;
     
     // 攻击参数
-    private float attackCooldown = 0.5f;        // 攻击冷却时间
+    private float attackCooldown = 0.2f;        // 攻击冷却时间
     private float lastAttackTime = 0f;          // 上次攻击时间
     private int comboCount = 0;                 // 连击计数
     private const int maxComboCount = 3;        // 最大连击数
@@ -76,7 +76,7 @@ public partial class PlayerCombatStateMachine : Node
     /// </summary>
     public override void _Ready()
     {
-        player = GetParent<Player>();
+        player = GetParent() as Player;
         if (player == null)
         {
             return; // Добавляем проверку
@@ -499,6 +499,8 @@ public partial class PlayerCombatStateMachine : Node
         // 检查是否是远程武器
         if (IsCurrentWeaponRanged())
         {
+            // The aim, recoil and recovery poses of an attack are drawn by the state update.
+            if (currentState is CombatState.PreparingAttack or CombatState.Attacking or CombatState.Recovery) return;
             // 远程武器始终朝向玩家面朝的方向探出
             Vector2 facingDirection = player.GetFacingDirection();
             float facingAngle = Mathf.Atan2(facingDirection.Y, facingDirection.X);

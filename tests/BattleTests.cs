@@ -123,4 +123,66 @@ public class BattleTests : TestGame
         Tree.RunSeconds(0.5);
         Assert.Equal(Enemy.EnemyState.Chase, enemy.GetCurrentState());
     }
+
+    [Fact]
+    public void AnInvulnerableEnemyLosesNoHealthAndAPushLeavesAVulnerableOneVulnerable()
+    {
+        StartGame();
+        var (shielded, exposed) = (Spawner.GetActiveEnemies()[0], Spawner.GetActiveEnemies()[1]);
+        CombatSystem.Instance.ApplyStatusEffect(shielded, CombatSystem.StatusEffect.Invulnerable, 1f);
+        float hp = shielded.currentHP;
+        var hit = CombatSystem.Instance.CalculateAttack(Player, shielded, 5);
+        CombatSystem.Instance.ApplyAttackResult(Player, shielded, hit);
+        Assert.Equal(0, hit.damage);
+        Assert.Equal(hp, shielded.currentHP);
+
+        CombatSystem.Instance.ApplyStatusEffect(exposed, CombatSystem.StatusEffect.Vulnerable, 5f);
+        CombatSystem.Instance.ApplyAttackResult(Player, exposed, new CombatSystem.AttackResult { damage = 8, knockbackForce = new Vector2(16, 0) });
+        Assert.True(CombatSystem.Instance.HasStatusEffect(exposed, CombatSystem.StatusEffect.Vulnerable));
+    }
+
+    [Fact]
+    public void TheSpawnIntervalShortensAfterTheFirstMinute()
+    {
+        StartGame();
+        Health.MaxHealth = 1e9f; // the player outlives the minute
+        Health.CurrentHealth = 1e9f;
+        float first = Spawner.Get("spawnInterval").AsSingle();
+        Tree.RunSeconds(61);
+        Assert.True(Spawner.Get("spawnInterval").AsSingle() < first);
+    }
+
+    [Fact]
+    public void ASkeletonNextToThePlayerSwingsAgainAfterEachSwing()
+    {
+        var skeleton = GD.Load<PackedScene>(MainScenes.SkeletonScene).Instantiate<Enemy>();
+        Main.AddChild(skeleton);
+        skeleton.GlobalPosition = Player.GlobalPosition + new Vector2(30, 0);
+        int swings = 0;
+        skeleton.EnemyAttacked += (_, _) => swings++;
+        Tree.RunSeconds(2); // a swing lasts 0.6 s
+        Assert.True(swings >= 3, $"{swings} swings");
+    }
+
+    [Fact]
+    public void ALightAttackPressedDuringTheSwingChainsACombo()
+    {
+        StartGame();
+        Node<HandleWeapon>("Player/HandleWeapon").EquipWeapon(GD.Load<PackedScene>(MainScenes.SwordScene).Instantiate<Node2D>());
+        for (int press = 0; press < 2; press++)
+        {
+            Input.ActionPress("attack");
+            Tree.RunFrame();
+            Input.ActionRelease("attack");
+            Tree.RunSeconds(0.25); // the light swing runs from 0.1 s to 0.3 s
+        }
+        Assert.Equal(2, Player.GetCombatStateMachine().GetComboCount());
+    }
+
+    [Fact]
+    public void TheRunsNewPotionPickupIsShown()
+    {
+        StartGame();
+        Assert.True(Main.GetChildren().OfType<Pickup>().Single().Visible);
+    }
 }

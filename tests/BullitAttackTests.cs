@@ -76,4 +76,15 @@ public class BullitAttackTests : IDisposable
         gun.StopAttack();
         Assert.False(gun.GetNode<AttackEffect>("AttackEffect").IsPlaying());
     }
+
+    [Fact]
+    public void AnOptionWithAnEmptyResourceNameFillsTheMagazine()
+    {
+        gun.Set("Option", new BulletAttackResource { ResourceName = "", Attack = 2 });
+        gun.StartAttaackOption();
+        Assert.Equal("2/2", label.Text);
+        Input.ActionPress("attack");
+        tree.RunFrame();
+        Assert.Equal("1/2", label.Text);
+    }
 }

@@ -100,6 +100,18 @@ public class CoreRulesTests : TestGame
         Assert.Equal(10, inventory.GetAllItems().Single(i => i.itemResource == potion).Quantity);
     }
 
+    [Fact]
+    public void AttributesLoadedAfterThePlayerIsGoneReachNoFreedPlayer()
+    {
+        var attributes = PlayerAttributeManager.Instance;
+        var data = Data("""{"hp": {"current_value": 120}}""");
+        attributes.LoadPlayerAttributes(data);
+        Node<Player>("Player").QueueFree();
+        Tree.RunFrame();
+        attributes.LoadPlayerAttributes(data);
+        Assert.Equal(120, attributes.GetCurrentMaxHP());
+    }
+
     /// <summary>A pickup of the item reaches the inventory's pickup area; true when it was taken.</summary>
     private bool Offer(Inventory inventory, ItemResource item, int quantity)
     {

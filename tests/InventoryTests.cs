@@ -102,6 +102,22 @@ public class InventoryTests : TestGame
         Assert.Same(owned.ItemIcon, bullet.GetNode<Sprite2D>("Sprite2D").Texture);
     }
 
+    [Fact]
+    public void AMeleeNodeTakesItsOwnEntryNotAnEarlierGunsAndEquippingItAgainKeepsIt()
+    {
+        GameDataManager.Instance.SetGameData(Json.ParseString("""
+            {"backpack": {"weapons": {"guns": [{"id": "gun_basic", "own": true}], "swords": [{"id": "sword_basic", "own": true}]}}}
+            """).AsGodotDictionary());
+        var handle = Node<HandleWeapon>("Player/HandleWeapon");
+        var sword = new Node2D { Name = "sword_basic" };
+        handle.EquipWeapon(sword);
+        Assert.Equal("sword_basic", handle.GetCurrentWeaponData()["id"].AsString());
+        handle.EquipWeapon(sword);
+        Tree.RunFrame();
+        Assert.True(GodotObject.IsInstanceValid(sword));
+        Assert.Same(sword, handle.GetCurrentWeapon());
+    }
+
     private Bullet RunUntilBullet()
     {
         for (int i = 0; i < 30 && !Main.GetChildren().OfType<Bullet>().Any(); i++) Tree.RunFrame();

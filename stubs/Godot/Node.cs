@@ -160,7 +160,7 @@ public partial class Node : GodotObject
         return (tree != null ? "/" : "") + string.Join("/", names);
     }
 
-    internal Node GetParent() => parent;
+    public Node GetParent() => parent;
     public T GetParent<T>() where T : class => (T)(object)parent;
     public Collections.Array<Node> GetChildren(bool includeInternal = false)
     {

@@ -27,6 +27,8 @@ public partial class GodotObject : IDisposable
 
     public Variant Call(StringName method, params Variant[] args)
     {
+        // A freed object's C# wrapper is disposed in Godot 4.4, so calls through it throw.
+        if (freed) throw new ObjectDisposedException(GetType().Name);
         var m = FindMethod(GetType(), method, args.Length);
         if (m != null) return Invoke(m.GetParameters(), v => m.Invoke(this, v), args);
         var p = method.ToString();
