@@ -113,7 +113,7 @@ public partial class Player : CharacterBody2D
 		
 		// Normalizing above keeps diagonal input from moving faster than straight input, because
 		// (1,1) becomes about (0.707,0.707).
-		Velocity = inputDirection * CurrentSpeed * (float)delta;
+		Velocity = inputDirection * CurrentSpeed;
 		MoveAndSlide();
 		
 		UpdateAnimation();

@@ -125,6 +125,17 @@ public class BattleTests : TestGame
     }
 
     [Fact]
+    public void HoldingAMoveKeyMovesThePlayerAtItsSpeed()
+    {
+        StartGame();
+        float from = Player.GlobalPosition.X;
+        Input.ActionPress("move_left");
+        Tree.RunSeconds(0.1);
+        Input.ActionRelease("move_left");
+        Assert.Equal(Player.CurrentSpeed * 0.1f, from - Player.GlobalPosition.X, Player.CurrentSpeed * 0.02f);
+    }
+
+    [Fact]
     public void AnInvulnerableEnemyLosesNoHealthAndAPushLeavesAVulnerableOneVulnerable()
     {
         StartGame();

@@ -93,7 +93,7 @@ public class MenuTests : TestGame
         SignIn();
         Button("StartGameButton").Click();
         Input.ActionPress("move_right");
-        Tree.RunSeconds(0.5);
+        Tree.RunSeconds(0.05);
         Input.ActionRelease("move_right");
         Node<Health>("Player/Health").TakeDamage(30);
         var position = Player.GlobalPosition;

@@ -34,7 +34,7 @@ public class RewardTests : TestGame
         Assert.True(condition());
     }
 
-    // Fights until an item of the type lies on the ground, then walks toward it until it is collected.
+    // Fights until an item of the type lies on the ground, then walks up to it and waits until it is collected.
     private PickupItem WalkInto(RewardSystem.PickupType type)
     {
         Fight(() => Items(type).Any());
@@ -43,8 +43,9 @@ public class RewardTests : TestGame
         var keys = new[] { d.X > 0 ? "move_right" : "move_left", d.Y > 0 ? "move_down" : "move_up" }
             .Where((_, axis) => Math.Abs(axis == 0 ? d.X : d.Y) > 0.4f * d.Length()).ToList();
         keys.ForEach(k => Input.ActionPress(k));
-        Fight(() => !item.Visible, 10);
+        Fight(() => !item.Visible || Distance(item) < 60, 10);
         keys.ForEach(k => Input.ActionRelease(k));
+        Fight(() => !item.Visible, 10);
         return item;
     }
 
