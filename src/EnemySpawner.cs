@@ -384,7 +384,7 @@ public partial class EnemySpawner : Node
         {
             isSpawningEnabled = true;
             lastSpawnTime = GetGameTimeMinutes(); // 从当前时间开始计时
-            lastIntervalUpdateTime = -1f; // the interval is recomputed on the next frame
+            lastIntervalUpdateTime = GetGameTimeMinutes();
             // 开始生成敌人
         }
         else if (sessionTimer != null && !sessionTimer.IsRunning && isSpawningEnabled)
@@ -1308,7 +1308,7 @@ public partial class EnemySpawner : Node
     {
         isSpawningEnabled = true;
         lastSpawnTime = GetGameTimeMinutes();
-        lastIntervalUpdateTime = -1f;
+        lastIntervalUpdateTime = GetGameTimeMinutes();
     }
 
     /// <summary>
