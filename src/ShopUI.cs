@@ -1371,13 +1371,13 @@ public partial class ShopUI : Control
         if (shopConfig == null || !shopConfig.ContainsKey("weapons"))
             return weaponId; // 如果找不到，返回ID作为备选
         var weaponsConfig = shopConfig["weapons"];
-        // This holds the whole weapons section, both guns and swords, despite the name.
-        var gunsDict = weaponsConfig.AsGodotDictionary();
+        // This holds the whole weapons section, both guns and swords.
+        var weaponsDict = weaponsConfig.AsGodotDictionary();
         
         if (weaponId.StartsWith("gun_"))
         {
             // 在枪械中查找
-            var gunsData = gunsDict["guns"];
+            var gunsData = weaponsDict["guns"];
             foreach (var gunData in gunsData.AsGodotArray())
             {
                 var gunDict = gunData.AsGodotDictionary();
@@ -1394,7 +1394,7 @@ public partial class ShopUI : Control
         else if (weaponId.StartsWith("sword_"))
         {
             // 在刀剑中查找
-            var swordsData = gunsDict["swords"];
+            var swordsData = weaponsDict["swords"];
             foreach (var swordData in swordsData.AsGodotArray())
             {
                 var swordDict = swordData.AsGodotDictionary();
