@@ -352,10 +352,10 @@ public partial class GameDataManager : Node
         
         if (gameData.ContainsKey("asprite_attr"))
         {
-            var asprizeAttr = gameData["asprite_attr"].AsGodotDictionary();
-            if (asprizeAttr?.ContainsKey("attributes") == true)
+            var aspriteAttr = gameData["asprite_attr"].AsGodotDictionary();
+            if (aspriteAttr?.ContainsKey("attributes") == true)
             {
-                _attributes = asprizeAttr["attributes"].AsGodotDictionary();
+                _attributes = aspriteAttr["attributes"].AsGodotDictionary();
                 GD.Print($"Attributes data parsed from asprite_attr with {_attributes.Count} attributes");
             }
         }
