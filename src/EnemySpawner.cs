@@ -419,7 +419,7 @@ public partial class EnemySpawner : Node
         // Interval is 60 divided by the rate, so it is in seconds when the rate counts enemies per
         // minute. At minute 0 the rate is 40 * 0.7 = 28 and the interval is 60 / 28, about 2.14
         // seconds. At the 200 cap it is 0.3 seconds.
-        spawnInterval = PlayerMoveThreshold / currentSpawnRate;
+        spawnInterval = 60f / currentSpawnRate;
     }
 
     private float GetDifficultyMultiplier(float gameTimeMinutes)
@@ -465,7 +465,7 @@ public partial class EnemySpawner : Node
         {
             lastPlayerPosition = currentPlayerPosition;
             // The move time is stored as minutes times 60, which gives seconds.
-            lastPlayerMoveTime = GetGameTimeMinutes() * PlayerMoveThreshold;
+            lastPlayerMoveTime = GetGameTimeMinutes() * 60f;
 
             // 触发新的生成
             TriggerMovementSpawn();
@@ -1003,7 +1003,7 @@ public partial class EnemySpawner : Node
         {
             float currentTime = GetGameTimeMinutes();
             // Elapsed minutes times 60 gives seconds, which are compared with spawnInterval.
-            if ((currentTime - lastSpawnTime) * PlayerMoveThreshold >= spawnInterval)
+            if ((currentTime - lastSpawnTime) * 60f >= spawnInterval)
             {
                 // 时间驱动的生成
                 TrySpawnNearPlayer();
