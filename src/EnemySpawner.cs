@@ -698,7 +698,7 @@ public partial class EnemySpawner : Node
         
         // Twenty rings of searchRadius / 20 each. For 200 pixels that is 10 to 200 pixels in
         // 10-pixel steps.
-        for (int radius = 1; radius <= InitialPoolSize; radius++)
+        for (int radius = 1; radius <= 20; radius++)
         {
             float currentRadius = radius * step;
             int sampleCount = Math.Max(8, radius * 2);
