@@ -572,7 +572,7 @@ public partial class EnemySpawner : Node
         {
             // The first batch uses the far ring of 500–800 pixels, so it never appears right
             // beside the player.
-            Vector2 spawnPos = GenerateRandomSpawnPosition(playerPos, 500, FarFieldMax);
+            Vector2 spawnPos = GenerateRandomSpawnPosition(playerPos, FarFieldMin, FarFieldMax);
             if (IsValidSpawnPosition(spawnPos))
             {
                 SpawnEnemyAtPosition(spawnPos);
