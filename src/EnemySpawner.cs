@@ -240,14 +240,14 @@ public partial class EnemySpawner : Node
                 Vector2 bottomRight = floorLayer.MapToLocal(usedRect.Position + usedRect.Size);
                 
                 // 收缩边界5个tile
-                float expandX = tileSize.X * 5;
-                float expandY = tileSize.Y * 5;
+                float marginX = tileSize.X * 5;
+                float marginY = tileSize.Y * 5;
                 
                 mapBounds = new Rect2(
-                    topLeft.X + expandX,
-                    topLeft.Y + expandY,
-                    (bottomRight.X - topLeft.X) - 2 * expandX,
-                    (bottomRight.Y - topLeft.Y) - 2 * expandY
+                    topLeft.X + marginX,
+                    topLeft.Y + marginY,
+                    (bottomRight.X - topLeft.X) - 2 * marginX,
+                    (bottomRight.Y - topLeft.Y) - 2 * marginY
                 );
             }
         }
