@@ -627,7 +627,7 @@ public partial class EnemySpawner : Node
         // 尝试多次寻找有效位置
         for (int i = 0; i < 50; i++)
         {
-            float angle = (float)GD.Randf() * Mathf.Pi * 2; // 随机角度
+            float angle = GD.Randf() * Mathf.Pi * 2; // 随机角度
             float distance = (float)GD.RandRange(minRange, maxRange); // 随机距离
             
             // 计算候选位置
