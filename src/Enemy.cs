@@ -46,7 +46,7 @@ public partial class Enemy : CharacterBody2D
 	private AnimatedSprite2D animatedSprite;
 	private Area2D attackArea;
 	private CollisionShape2D collisionShape;
-	private Timer stateTimer2D;
+	private Timer stateTimerNode;
 
 	private Player targetPlayer;
 	private Vector2 lastKnownPlayerPosition;
@@ -98,10 +98,10 @@ public partial class Enemy : CharacterBody2D
 		collisionShape = GetNode<CollisionShape2D>("CollisionShape2D");
 		navAgent = GetNode<NavigationAgent2D>("NavigationAgent2D");
 
-		stateTimer2D = new Timer();
-		AddChild(stateTimer2D);
-		stateTimer2D.OneShot = true;
-		stateTimer2D.Timeout += OnStateTimerTimeout;
+		stateTimerNode = new Timer();
+		AddChild(stateTimerNode);
+		stateTimerNode.OneShot = true;
+		stateTimerNode.Timeout += OnStateTimerTimeout;
 
 		if (animatedSprite != null)
 		{
