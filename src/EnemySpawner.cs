@@ -240,14 +240,14 @@ public partial class EnemySpawner : Node
                 Vector2 bottomRight = floorLayer.MapToLocal(usedRect.Position + usedRect.Size);
                 
                 // 收缩边界5个tile
-                float expandX = tileSize.X * 5;
-                float expandY = tileSize.Y * 5;
+                float marginX = tileSize.X * 5;
+                float marginY = tileSize.Y * 5;
                 
                 mapBounds = new Rect2(
-                    topLeft.X + expandX,
-                    topLeft.Y + expandY,
-                    (bottomRight.X - topLeft.X) - 2 * expandX,
-                    (bottomRight.Y - topLeft.Y) - 2 * expandY
+                    topLeft.X + marginX,
+                    topLeft.Y + marginY,
+                    (bottomRight.X - topLeft.X) - 2 * marginX,
+                    (bottomRight.Y - topLeft.Y) - 2 * marginY
                 );
             }
         }
@@ -419,7 +419,7 @@ public partial class EnemySpawner : Node
         // Interval is 60 divided by the rate, so it is in seconds when the rate counts enemies per
         // minute. At minute 0 the rate is 40 * 0.7 = 28 and the interval is 60 / 28, about 2.14
         // seconds. At the 200 cap it is 0.3 seconds.
-        spawnInterval = PlayerMoveThreshold / currentSpawnRate;
+        spawnInterval = 60f / currentSpawnRate;
     }
 
     private float GetDifficultyMultiplier(float gameTimeMinutes)
@@ -465,7 +465,7 @@ public partial class EnemySpawner : Node
         {
             lastPlayerPosition = currentPlayerPosition;
             // The move time is stored as minutes times 60, which gives seconds.
-            lastPlayerMoveTime = GetGameTimeMinutes() * PlayerMoveThreshold;
+            lastPlayerMoveTime = GetGameTimeMinutes() * 60f;
 
             // 触发新的生成
             TriggerMovementSpawn();
@@ -572,7 +572,7 @@ public partial class EnemySpawner : Node
         {
             // The first batch uses the far ring of 500–800 pixels, so it never appears right
             // beside the player.
-            Vector2 spawnPos = GenerateRandomSpawnPosition(playerPos, 500, FarFieldMax);
+            Vector2 spawnPos = GenerateRandomSpawnPosition(playerPos, FarFieldMin, FarFieldMax);
             if (IsValidSpawnPosition(spawnPos))
             {
                 SpawnEnemyAtPosition(spawnPos);
@@ -627,7 +627,7 @@ public partial class EnemySpawner : Node
         // 尝试多次寻找有效位置
         for (int i = 0; i < 50; i++)
         {
-            float angle = (float)GD.Randf() * Mathf.Pi * 2; // 随机角度
+            float angle = GD.Randf() * Mathf.Pi * 2; // 随机角度
             float distance = (float)GD.RandRange(minRange, maxRange); // 随机距离
             
             // 计算候选位置
@@ -698,7 +698,7 @@ public partial class EnemySpawner : Node
         
         // Twenty rings of searchRadius / 20 each. For 200 pixels that is 10 to 200 pixels in
         // 10-pixel steps.
-        for (int radius = 1; radius <= InitialPoolSize; radius++)
+        for (int radius = 1; radius <= 20; radius++)
         {
             float currentRadius = radius * step;
             int sampleCount = Math.Max(8, radius * 2);
@@ -1003,7 +1003,7 @@ public partial class EnemySpawner : Node
         {
             float currentTime = GetGameTimeMinutes();
             // Elapsed minutes times 60 gives seconds, which are compared with spawnInterval.
-            if ((currentTime - lastSpawnTime) * PlayerMoveThreshold >= spawnInterval)
+            if ((currentTime - lastSpawnTime) * 60f >= spawnInterval)
             {
                 // 时间驱动的生成
                 TrySpawnNearPlayer();
