@@ -79,7 +79,7 @@ public partial class PlayerCombatStateMachine : Node
         player = GetParent() as Player;
         if (player == null)
         {
-            return; // Добавляем проверку
+            return;
         }
 
         InitializeComponents();
