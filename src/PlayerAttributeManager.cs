@@ -23,9 +23,9 @@ public partial class PlayerAttributeManager : Node
     private float _currentMaxHP = 100.0f;
     private float _currentAttack = 10.0f;
     private float _currentDefense = 5.0f;
-    private float _currentAttackRange = 5.0f;
-    private float _currentAttackSpeed = 5.0f;
-    private float _currentMoveSpeed = 200.0f;
+    private float _currentAttackRange = BASE_ATTACK_RANGE;
+    private float _currentAttackSpeed = BASE_ATTACK_SPEED;
+    private float _currentMoveSpeed = BASE_MOVE_SPEED;
     #endregion
 
     #region Component References
