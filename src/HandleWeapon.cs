@@ -118,10 +118,10 @@ public partial class HandleWeapon : Node2D
 
         // ‡∏î‡∏∂‡∏á weapon data ‡∏à‡∏≤‡∏Å game data manager ‡πÇ‡∏î‡∏¢‡πÉ‡∏ä‡πâ‡∏ó‡∏±‡πâ‡∏á name ‡πÅ‡∏•‡∏∞ id
         var backpack = GameDataManager.Instance.GetBackpack();
-        if (backpack == null || !((Godot.Collections.Dictionary)backpack).ContainsKey("weapons"))
+        if (backpack == null || !backpack.ContainsKey("weapons"))
             return null;
 
-        var weaponsDict = ((Godot.Collections.Dictionary)backpack)["weapons"].AsGodotDictionary();
+        var weaponsDict = backpack["weapons"].AsGodotDictionary();
         if (weaponsDict == null)
             return null;
 
@@ -137,12 +137,12 @@ public partial class HandleWeapon : Node2D
                 var weaponData = weaponItem.AsGodotDictionary();
                 if (weaponData != null && weaponData.ContainsKey("id"))
                 {
-                    string storedId = ((Godot.Collections.Dictionary)weaponData)["id"].AsString();
+                    string storedId = weaponData["id"].AsString();
                     
                     // ‡∏Ñ‡πâ‡∏ô‡∏´‡∏≤‡πÅ‡∏ö‡∏ö‡∏¢‡∏∑‡∏î‡∏´‡∏¢‡∏∏‡πà‡∏ô - ‡∏ï‡∏£‡∏ß‡∏à‡∏ß‡πà‡∏≤ weaponId ‡∏ï‡∏£‡∏á‡∏Å‡∏±‡∏ô‡πÑ‡∏´‡∏° ‡∏´‡∏£‡∏∑‡∏≠ node name ‡∏ï‡∏£‡∏á‡∏Å‡∏±‡∏ô‡πÑ‡∏´‡∏°
                     if (IsWeaponMatch(weaponId, storedId))
                     {
-                        return (Godot.Collections.Dictionary)weaponData;
+                        return weaponData;
                     }
                 }
             }
@@ -274,7 +274,7 @@ public partial class HandleWeapon : Node2D
         {
             // The bullet_type stored on the equipped weapon's data takes priority; the backpack
             // search runs only when this key is absent.
-            string bulletType = ((Godot.Collections.Dictionary)currentWeaponData)["bullet_type"].AsString();
+            string bulletType = currentWeaponData["bullet_type"].AsString();
             return GetBulletResource(bulletType);
         }
 
@@ -297,27 +297,27 @@ public partial class HandleWeapon : Node2D
             return null;
 
         var backpack = GameDataManager.Instance.GetBackpack();
-        if (backpack == null || !((Godot.Collections.Dictionary)backpack).ContainsKey("weapons"))
+        if (backpack == null || !backpack.ContainsKey("weapons"))
             return null;
 
-        var weaponsDict = ((Godot.Collections.Dictionary)backpack)["weapons"].AsGodotDictionary();
-        if (weaponsDict == null || !((Godot.Collections.Dictionary)weaponsDict).ContainsKey("guns"))
+        var weaponsDict = backpack["weapons"].AsGodotDictionary();
+        if (weaponsDict == null || !weaponsDict.ContainsKey("guns"))
             return null;
 
-        var guns = ((Godot.Collections.Dictionary)weaponsDict)["guns"].AsGodotArray();
+        var guns = weaponsDict["guns"].AsGodotArray();
         
         // ‡∏´‡∏≤ gun ‡∏ó‡∏µ‡πà‡∏°‡∏µ‡∏ä‡∏∑‡πà‡∏≠‡∏ï‡∏£‡∏á‡∏Å‡∏±‡∏ö‡∏ó‡∏µ‡πà‡πÉ‡∏™‡πà‡∏≠‡∏¢‡∏π‡πà
         foreach (var gunItem in guns)
         {
             var gunData = gunItem.AsGodotDictionary();
-            if (gunData != null && gunData.ContainsKey("id") && gunData.ContainsKey("own") && ((Godot.Collections.Dictionary)gunData)["own"].AsBool())
+            if (gunData != null && gunData.ContainsKey("id") && gunData.ContainsKey("own") && gunData["own"].AsBool())
             {
-                string gunId = ((Godot.Collections.Dictionary)gunData)["id"].AsString();
+                string gunId = gunData["id"].AsString();
                 
                 // ‡∏ï‡∏£‡∏ß‡∏à‡∏™‡∏≠‡∏ö‡∏ß‡πà‡∏≤ gun ‡∏ô‡∏µ‡πâ‡∏ï‡∏£‡∏á‡∏Å‡∏±‡∏ö weapon ‡∏ó‡∏µ‡πà‡πÉ‡∏™‡πà‡∏≠‡∏¢‡∏π‡πà‡∏´‡∏£‡∏∑‡∏≠‡πÑ‡∏°‡πà
-                if (IsWeaponMatch(weaponName, gunId) && ((Godot.Collections.Dictionary)gunData).ContainsKey("bullet_type"))
+                if (IsWeaponMatch(weaponName, gunId) && gunData.ContainsKey("bullet_type"))
                 {
-                    string bulletType = ((Godot.Collections.Dictionary)gunData)["bullet_type"].AsString();
+                    string bulletType = gunData["bullet_type"].AsString();
                     return GetBulletResource(bulletType);
                 }
             }
@@ -349,18 +349,18 @@ public partial class HandleWeapon : Node2D
         var backpack = GameDataManager.Instance.GetBackpack();
         if (backpack?.ContainsKey("weapons") == true)
         {
-            var weaponsDict = ((Godot.Collections.Dictionary)backpack)["weapons"].AsGodotDictionary();
+            var weaponsDict = backpack["weapons"].AsGodotDictionary();
             if (weaponsDict?.ContainsKey("bullets") == true)
             {
-                var bulletsArray = ((Godot.Collections.Dictionary)weaponsDict)["bullets"].AsGodotArray();
+                var bulletsArray = weaponsDict["bullets"].AsGodotArray();
                 foreach (var bulletItem in bulletsArray)
                 {
                     var bulletData = bulletItem.AsGodotDictionary();
                     // A bullet must be marked "own" to be built from backpack data; unowned
                     // entries are skipped even when the id matches.
                     if (bulletData?.ContainsKey("id") == true && 
-                        ((Godot.Collections.Dictionary)bulletData)["id"].AsString() == bulletId &&
-                        bulletData.ContainsKey("own") && ((Godot.Collections.Dictionary)bulletData)["own"].AsBool())
+                        bulletData["id"].AsString() == bulletId &&
+                        bulletData.ContainsKey("own") && bulletData["own"].AsBool())
                     {
                         // ‡∏™‡∏£‡πâ‡∏≤‡∏á BulletResource ‡πÉ‡∏´‡∏°‡πà‡∏à‡∏≤‡∏Å backpack data
                         return CreateBulletResourceFromData(bulletData);
@@ -380,17 +380,17 @@ public partial class HandleWeapon : Node2D
     {
         var bulletRes = new BulletResource();
         
-        bulletRes.ItemId = bulletData.ContainsKey("id") ? ((Godot.Collections.Dictionary)bulletData)["id"].AsString() : "unknown";
-        bulletRes.ItemName = bulletData.ContainsKey("name") ? ((Godot.Collections.Dictionary)bulletData)["name"].AsString() : bulletRes.ItemId;
-        bulletRes.Damage = bulletData.ContainsKey("damage") ? ((Godot.Collections.Dictionary)bulletData)["damage"].AsSingle() : 1f;
-        bulletRes.Speed = bulletData.ContainsKey("speed") ? ((Godot.Collections.Dictionary)bulletData)["speed"].AsSingle() : 400f;
-        bulletRes.Lifetime = bulletData.ContainsKey("lifetime") ? ((Godot.Collections.Dictionary)bulletData)["lifetime"].AsSingle() : 5f;
-        bulletRes.BulletSize = bulletData.ContainsKey("size") ? ((Godot.Collections.Dictionary)bulletData)["size"].AsSingle() : 1f;
+        bulletRes.ItemId = bulletData.ContainsKey("id") ? bulletData["id"].AsString() : "unknown";
+        bulletRes.ItemName = bulletData.ContainsKey("name") ? bulletData["name"].AsString() : bulletRes.ItemId;
+        bulletRes.Damage = bulletData.ContainsKey("damage") ? bulletData["damage"].AsSingle() : 1f;
+        bulletRes.Speed = bulletData.ContainsKey("speed") ? bulletData["speed"].AsSingle() : 400f;
+        bulletRes.Lifetime = bulletData.ContainsKey("lifetime") ? bulletData["lifetime"].AsSingle() : 5f;
+        bulletRes.BulletSize = bulletData.ContainsKey("size") ? bulletData["size"].AsSingle() : 1f;
         
         // Handle color array
         if (bulletData.ContainsKey("color"))
         {
-            var colorArray = ((Godot.Collections.Dictionary)bulletData)["color"].AsGodotArray();
+            var colorArray = bulletData["color"].AsGodotArray();
             // A color needs at least three components, with alpha defaulting to 1 when there is no
             // fourth, so [1, 0, 0] gives opaque red. Shorter arrays leave BulletColor unchanged.
             if (colorArray.Count >= 3)
