@@ -22,8 +22,7 @@ public partial class InventoryResource : Resource
         }
         else
         {
-            var temp = new InventoryItemResource { itemResource = itemResource, Quantity = quantity };
-            inventoryItemResourceArray.Add(temp);
+            inventoryItemResourceArray.Add(new InventoryItemResource { itemResource = itemResource, Quantity = quantity });
         }
 
         GD.Print($"Added {quantity} of {itemResource.ItemName} to inventory.");
