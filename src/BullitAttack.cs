@@ -110,7 +110,7 @@ public partial class BullitAttack : Node2D
         float gunRotation = muzzle.GlobalRotation;
         // Spread is in degrees either side of the muzzle, e.g. AttackSpread 5 gives an offset of
         // up to ±5°, converted to radians below.
-        float spreadDeg = (float)rng.RandfRange(-bulletAttackOption.AttackSpread, bulletAttackOption.AttackSpread);
+        float spreadDeg = rng.RandfRange(-bulletAttackOption.AttackSpread, bulletAttackOption.AttackSpread);
         float finalAngle = gunRotation + Mathf.DegToRad(spreadDeg);
         // 放到枪口
         bullet.GlobalPosition = muzzlePos;
