@@ -260,10 +260,10 @@ public partial class Bullet : Area2D
 		if (currentScene != null)
 		{
 			// Try common paths
-			var playerPath = currentScene.GetNodeOrNull<Player>("Player");
-			if (playerPath != null)
+			var player = currentScene.GetNodeOrNull<Player>("Player");
+			if (player != null)
 			{
-				return playerPath;
+				return player;
 			}
 			
 			// Try to find by recursive search
