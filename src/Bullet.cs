@@ -97,13 +97,10 @@ public partial class Bullet : Area2D
 		// Set bullet texture and size (preserve passed parameters)
 		if (bulletTexture != null)
 		{
-			var oldTexturePath = sprite.Texture?.GetPath() ?? "null";
 			sprite.Texture = bulletTexture;
 		}
 		else
 		{
-			var currentTexturePath = sprite.Texture?.GetPath() ?? "null";
-			
 			// Try to load default bullet texture as last resort fallback
 			if (sprite.Texture == null)
 			{
