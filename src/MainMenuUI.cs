@@ -65,11 +65,11 @@ public partial class MainMenuUI : Control
         {
             // Enter works only while the start button is visible; Escape quits only when there is
             // no active game, so it cannot throw away a game in progress.
-            if ((Key)keyEvent.Keycode == Key.Enter && startGameButton.Visible)
+            if (keyEvent.Keycode == Key.Enter && startGameButton.Visible)
             {
                 OnStartGamePressed();
             }
-            else if ((Key)keyEvent.Keycode == Key.Escape)
+            else if (keyEvent.Keycode == Key.Escape)
             {
                 if (GameStateManager.Instance == null || !GameStateManager.Instance.HasActiveGame)
                 {
