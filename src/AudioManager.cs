@@ -569,13 +569,13 @@ public partial class AudioManager : Node
 
         var combatBoost = combatIntensity * 0.3f;
         var healthFactor = 1.0f;
-        var audioManager = PlayerAttributeManager.Instance;
-        if (audioManager != null)
+        var attributeManager = PlayerAttributeManager.Instance;
+        if (attributeManager != null)
         {
             var health = IsInstanceValid(audioListener) ? audioListener.GetNodeOrNull<Health>("Health") : null;
-            var playerStats = health?.CurrentHealth ?? audioManager.GetCurrentHP();
-            var maxHealth = health?.MaxHealth ?? audioManager.GetCurrentMaxHP();
-            playerHealthRatio = playerStats / maxHealth;
+            var currentHealth = health?.CurrentHealth ?? attributeManager.GetCurrentHP();
+            var maxHealth = health?.MaxHealth ?? attributeManager.GetCurrentMaxHP();
+            playerHealthRatio = currentHealth / maxHealth;
 
             if (playerHealthRatio < 0.3f)
             {
