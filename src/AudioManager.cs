@@ -493,7 +493,7 @@ public partial class AudioManager : Node
 
     private void UpdateCombatIntensity()
     {
-        float nearbyEnemyCount = 0f;
+        float targetIntensity = 0f;
 
         if (EnemySpawner.Instance != null)
         {
@@ -553,13 +553,13 @@ public partial class AudioManager : Node
 
             // Five or more enemies within 300 units saturate the target at 1. For example, 2
             // nearby enemies give 0.4.
-            nearbyEnemyCount = Mathf.Min(nearby / 5.0f, 1.0f);
+            targetIntensity = Mathf.Min(nearby / 5.0f, 1.0f);
         }
 
         // Moves 10% of the way toward the target each 0.1 s tick. From 0 toward 1 that is 0.1
         // after one tick and about 0.65 after ten, which keeps the music from jumping when enemies
         // appear or leave.
-        combatIntensity = Mathf.Lerp(combatIntensity, nearbyEnemyCount, 0.1f);
+        combatIntensity = Mathf.Lerp(combatIntensity, targetIntensity, 0.1f);
         ApplyDynamicMixing();
     }
 
