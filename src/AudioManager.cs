@@ -433,8 +433,8 @@ public partial class AudioManager : Node
     {
         foreach (var kvp in activeAudioPlayers)
         {
-            var listToRemove = kvp.Value;
-            var lowPriorityPlayer = listToRemove.Find(p => audioPriorities[p] <= requiredPriority);
+            var activePlayers = kvp.Value;
+            var lowPriorityPlayer = activePlayers.Find(p => audioPriorities[p] <= requiredPriority);
             if (lowPriorityPlayer != null)
             {
                 lowPriorityPlayer.Stop();
