@@ -698,7 +698,7 @@ public partial class AudioManager : Node
     public void OnPlayerRecreated(CharacterBody2D newPlayer)
     {
         // Store as Node2D for AudioListener compatibility
-        var node2D = newPlayer as Godot.Node2D;
+        Godot.Node2D node2D = newPlayer;
         if (node2D != null)
         {
             // Clear old listener first
