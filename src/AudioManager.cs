@@ -174,8 +174,6 @@ public partial class AudioManager : Node
             EnemySpawner.Instance.EnemySpawned += OnEnemySpawned;
         }
 
-        var attributeManager = PlayerAttributeManager.Instance;
-
         // Find the player to use as audio listener
         FindAudioListener();
     }
