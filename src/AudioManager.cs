@@ -174,8 +174,6 @@ public partial class AudioManager : Node
             EnemySpawner.Instance.EnemySpawned += OnEnemySpawned;
         }
 
-        var attributeManager = PlayerAttributeManager.Instance;
-
         // Find the player to use as audio listener
         FindAudioListener();
     }
@@ -433,8 +431,8 @@ public partial class AudioManager : Node
     {
         foreach (var kvp in activeAudioPlayers)
         {
-            var listToRemove = kvp.Value;
-            var lowPriorityPlayer = listToRemove.Find(p => audioPriorities[p] <= requiredPriority);
+            var activePlayers = kvp.Value;
+            var lowPriorityPlayer = activePlayers.Find(p => audioPriorities[p] <= requiredPriority);
             if (lowPriorityPlayer != null)
             {
                 lowPriorityPlayer.Stop();
@@ -493,7 +491,7 @@ public partial class AudioManager : Node
 
     private void UpdateCombatIntensity()
     {
-        float nearbyEnemyCount = 0f;
+        float targetIntensity = 0f;
 
         if (EnemySpawner.Instance != null)
         {
@@ -553,13 +551,13 @@ public partial class AudioManager : Node
 
             // Five or more enemies within 300 units saturate the target at 1. For example, 2
             // nearby enemies give 0.4.
-            nearbyEnemyCount = Mathf.Min(nearby / 5.0f, 1.0f);
+            targetIntensity = Mathf.Min(nearby / 5.0f, 1.0f);
         }
 
         // Moves 10% of the way toward the target each 0.1 s tick. From 0 toward 1 that is 0.1
         // after one tick and about 0.65 after ten, which keeps the music from jumping when enemies
         // appear or leave.
-        combatIntensity = Mathf.Lerp(combatIntensity, nearbyEnemyCount, 0.1f);
+        combatIntensity = Mathf.Lerp(combatIntensity, targetIntensity, 0.1f);
         ApplyDynamicMixing();
     }
 
@@ -569,13 +567,13 @@ public partial class AudioManager : Node
 
         var combatBoost = combatIntensity * 0.3f;
         var healthFactor = 1.0f;
-        var audioManager = PlayerAttributeManager.Instance;
-        if (audioManager != null)
+        var attributeManager = PlayerAttributeManager.Instance;
+        if (attributeManager != null)
         {
             var health = IsInstanceValid(audioListener) ? audioListener.GetNodeOrNull<Health>("Health") : null;
-            var playerStats = health?.CurrentHealth ?? audioManager.GetCurrentHP();
-            var maxHealth = health?.MaxHealth ?? audioManager.GetCurrentMaxHP();
-            playerHealthRatio = playerStats / maxHealth;
+            var currentHealth = health?.CurrentHealth ?? attributeManager.GetCurrentHP();
+            var maxHealth = health?.MaxHealth ?? attributeManager.GetCurrentMaxHP();
+            playerHealthRatio = currentHealth / maxHealth;
 
             if (playerHealthRatio < 0.3f)
             {
@@ -698,7 +696,7 @@ public partial class AudioManager : Node
     public void OnPlayerRecreated(CharacterBody2D newPlayer)
     {
         // Store as Node2D for AudioListener compatibility
-        var node2D = newPlayer as Godot.Node2D;
+        Godot.Node2D node2D = newPlayer;
         if (node2D != null)
         {
             // Clear old listener first
