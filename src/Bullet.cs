@@ -13,7 +13,7 @@ public partial class Bullet : Area2D
 	{
 		try
 		{
-			// 🔧 COLLISION DETECTION
+			// COLLISION DETECTION
 			BodyEntered += OnBodyEntered;
 			AreaEntered += OnAreaEntered;	 
 			
@@ -23,12 +23,12 @@ public partial class Bullet : Area2D
 			// BodyEntered.
 			CollisionMask = 3;    // Layers 1 and 2
 			
-			// 🔧 FORCE VISIBILITY - Make bullet visible immediately
+			// FORCE VISIBILITY - Make bullet visible immediately
 			ZIndex = 100;  // Very high z-index to ensure visibility
 			Visible = true;
 			Modulate = new Color(1, 1, 1, 1);
 			
-			// 🔧 DEBUG: List all children
+			// DEBUG: List all children
 			for (int i = 0; i < GetChildCount(); i++)
 			{
 				var child = GetChild(i);
@@ -66,7 +66,7 @@ public partial class Bullet : Area2D
 			// Set rotation to match direction
 			Rotation = Mathf.Atan2(direction.Y, direction.X);
 			
-			// 🔧 FORCE VISIBILITY again after initialization
+			// FORCE VISIBILITY again after initialization
 			Visible = true;
 			Modulate = new Color(1, 1, 1, 1);
 			

@@ -464,7 +464,7 @@ public partial class GameStateManager : Node
     #region Player State Management
 
     /// <summary>
-    /// 获取玩家节点 - 增强版本，支持动态查找
+    /// 获取玩家节点，支持动态查找
     /// </summary>
     private CharacterBody2D GetPlayerNode()
     {
