@@ -61,7 +61,7 @@ public partial class MainMenuUI : Control
         if (!Visible)
             return;
             
-        if (@event is InputEventKey keyEvent && keyEvent.Pressed)
+        if (@event is InputEventKey keyEvent && keyEvent.Pressed && !keyEvent.Echo)
         {
             // Enter works only while the start button is visible; Escape quits only when there is
             // no active game, so it cannot throw away a game in progress.

@@ -54,9 +54,13 @@ public class MenuTests : TestGame
     }
 
     [Fact]
-    public void EscapeInTheMenuWithNoRunQuits()
+    public void EscapeInTheMenuWithNoRunQuitsButItsKeyRepeatDoesNot()
     {
         SignIn();
+        // A held Escape that left the game-over screen repeats into the menu
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.Escape, Pressed = true, Echo = true });
+        Tree.RunFrame();
+        Assert.False(Tree.QuitRequested);
         Key(Godot.Key.Escape);
         Assert.True(Tree.QuitRequested);
     }

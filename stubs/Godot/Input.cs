@@ -89,6 +89,7 @@ public partial class InputEventKey : InputEventWithModifiers
 {
     public Key Keycode { get; set; }
     public bool Pressed { get; set; }
+    public bool Echo { get; set; }
 }
 
 public partial class InputEventMouse : InputEventWithModifiers { }
