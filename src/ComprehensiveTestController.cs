@@ -332,6 +332,8 @@ public partial class ComprehensiveTestController : Node
         // Recreate pickup items
         RecreatePickupItems();
         
+        // A paused run's enemies go with it; a death clears them in HUD
+        EnemySpawner.Instance?.ClearAllEnemies();
         EnableBattleSystems();
         SwitchToInGame();
     }

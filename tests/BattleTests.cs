@@ -73,7 +73,7 @@ public class BattleTests : TestGame
     }
 
     [Fact]
-    public void TheMenuStopsSpawningAndEnemyMovementAndContinueResumesThem()
+    public void TheMenuStopsSpawningAndEnemyMovementContinueResumesThemAndStartNewGameClearsThem()
     {
         StartGame();
         Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
@@ -88,6 +88,14 @@ public class BattleTests : TestGame
         Tree.RunSeconds(0.5);
         Assert.NotEqual(positions, enemies.Select(e => e.GlobalPosition));
         RunGameUntil(() => Spawner.GetActiveEnemyCount() > enemies.Count, 5);
+
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
+        Tree.RunFrame();
+        enemies = Spawner.GetActiveEnemies();
+        Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
+        Tree.RunFrame();
+        Assert.DoesNotContain(enemies, GodotObject.IsInstanceValid);
+        RunGameUntil(() => Spawner.GetActiveEnemyCount() > 0, 5);
     }
 
     [Fact]
