@@ -54,6 +54,7 @@ public partial class Player : CharacterBody2D
 		if (PlayerAttributeManager.Instance != null)
 		{
 			PlayerAttributeManager.Instance.AttributesUpdated += OnAttributesUpdated;
+			PlayerAttributeManager.Instance.RefreshAttributes();
 			GD.Print("Player connected to PlayerAttributeManager signals");
 		}
 		else

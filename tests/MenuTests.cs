@@ -171,6 +171,21 @@ public class MenuTests : TestGame
     }
 
     [Fact]
+    public void AnHpUpgradeReachesThePlayerMadeForTheNextRun()
+    {
+        SignIn();
+        GameDataManager.Instance.UpgradeAttribute("hp", 10);
+        Button("StartGameButton").Click();
+        Tree.RunFrame();
+        Player.GetNode<Health>("Health").TakeDamage(1000);
+        Tree.RunFrame();
+        Key(Godot.Key.Escape);
+        Button("StartGameButton").Click();
+        Tree.RunFrame();
+        Assert.Equal(110, Player.GetNode<Health>("Health").MaxHealth);
+    }
+
+    [Fact]
     public void MusicFadesInOnLoginAndOnStartGame()
     {
         Submit();
