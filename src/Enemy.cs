@@ -751,14 +751,14 @@ public partial class Enemy : CharacterBody2D
 			float distanceToPlayer = GlobalPosition.DistanceTo(targetPlayer.GlobalPosition);
 			float minDistance = 40f;
 
-			// Inside 40 units the enemy backs off slowly. Beyond 1.4x attackRange it creeps
+			// Inside 40 units the enemy backs off slowly. Beyond its 1.2x strike range it creeps
 			// closer, otherwise it holds still while attacking.
 			if (distanceToPlayer < minDistance)
 			{
 				Vector2 moveAway = (GlobalPosition - targetPlayer.GlobalPosition).Normalized();
 				targetVelocity = moveAway * moveSpeed * 0.2f;
 			}
-			else if (distanceToPlayer > attackRange * 1.4f)
+			else if (distanceToPlayer > attackRange * 1.2f)
 			{
 				Vector2 moveCloser = (targetPlayer.GlobalPosition - GlobalPosition).Normalized();
 				targetVelocity = moveCloser * moveSpeed * 0.2f;

@@ -172,7 +172,7 @@ public class BattleTests : TestGame
     }
 
     [Fact]
-    public void ASkeletonNextToThePlayerSwingsAgainAfterEachSwing()
+    public void ASkeletonNextToThePlayerSwingsAgainAfterEachSwingAndClosesInWhenJustOutOfReach()
     {
         var skeleton = GD.Load<PackedScene>(MainScenes.SkeletonScene).Instantiate<Enemy>();
         Main.AddChild(skeleton);
@@ -181,6 +181,9 @@ public class BattleTests : TestGame
         skeleton.EnemyAttacked += (_, _) => swings++;
         Tree.RunSeconds(2); // a swing lasts 0.6 s
         Assert.True(swings >= 3, $"{swings} swings");
+        int before = swings;
+        Player.GlobalPosition = skeleton.GlobalPosition - new Vector2(skeleton.attackRange * 1.3f, 0);
+        RunGameUntil(() => swings > before, 3);
     }
 
     [Fact]
