@@ -89,8 +89,7 @@ public class BattleTests : TestGame
         Assert.NotEqual(positions, enemies.Select(e => e.GlobalPosition));
         RunGameUntil(() => Spawner.GetActiveEnemyCount() > enemies.Count, 5);
 
-        Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
-        Tree.RunFrame();
+        Boot.PressKey(Key.Escape);
         enemies = Spawner.GetActiveEnemies();
         Node<Button>("CanvasLayer/MainMenuUI/VBoxContainer/MenuButtons/StartGameButton").Click();
         Tree.RunFrame();
