@@ -283,10 +283,10 @@ public partial class CoinCounter : Control
             effectTween.SetParallel(true);
 
             // 放大并恢复
-            effectTween.TweenProperty(coinIcon, "scale", originalScale * 1.3f, FRAME_DURATION)
+            effectTween.TweenProperty(coinIcon, "scale", originalScale * 1.3f, 0.1f)
                        .SetEase(Tween.EaseType.Out);
-            effectTween.TweenProperty(coinIcon, "scale", originalScale, FRAME_DURATION * 2)
-                       .SetDelay(FRAME_DURATION)
+            effectTween.TweenProperty(coinIcon, "scale", originalScale, 0.2f)
+                       .SetDelay(0.1f)
                        .SetEase(Tween.EaseType.InOut);
         }
 
@@ -297,9 +297,9 @@ public partial class CoinCounter : Control
             Color flashColor = Colors.Yellow;
 
             Tween colorTween = CreateTween();
-            colorTween.TweenProperty(coinLabel, "modulate", flashColor, FRAME_DURATION);
+            colorTween.TweenProperty(coinLabel, "modulate", flashColor, 0.1f);
             // This is a sequential tween: 0.1s to yellow, then 0.3s back.
-            colorTween.TweenProperty(coinLabel, "modulate", originalColor, FRAME_DURATION * 3);
+            colorTween.TweenProperty(coinLabel, "modulate", originalColor, 0.3f);
         }
     }
 
