@@ -566,7 +566,6 @@ public partial class EnemySpawner : Node
         // RandRange on ints includes both ends, so 3 to 7 enemies are attempted. Positions that
         // fail validation are dropped, not retried.
         int initialCount = GD.RandRange(3, 7); // 3-7个初始敌人
-        int spawnedCount = 0;
         
         for (int i = 0; i < initialCount; i++)
         {
@@ -576,7 +575,6 @@ public partial class EnemySpawner : Node
             if (IsValidSpawnPosition(spawnPos))
             {
                 SpawnEnemyAtPosition(spawnPos);
-                spawnedCount++;
             }
         }
     }
