@@ -135,22 +135,17 @@ public partial class GameDataManager : Node
         
         if (_backpack.ContainsKey("weapons") && _backpack["weapons"].AsGodotDictionary() is Godot.Collections.Dictionary weapons)
         {
-            var totalItems = 0;
-            
             foreach (var weaponType in weapons)
             {
                 string typeKey = weaponType.Key.AsString();
                 
                 if (weaponType.Value.AsGodotArray() is Godot.Collections.Array weaponList)
                 {
-                    var typeCount = 0;
-                    
                     foreach (var weaponEntry in weaponList)
                     {
                         if (weaponEntry.AsGodotDictionary() is Godot.Collections.Dictionary weaponDict)
                         {
                             string weaponId = weaponDict.ContainsKey("id") ? weaponDict["id"].AsString() : "";
-                            string weaponName = weaponDict.ContainsKey("name") ? weaponDict["name"].AsString() : "";
                             bool isOwned = weaponDict.ContainsKey("own") ? weaponDict["own"].AsBool() : false;
                             
                             if (isOwned)
@@ -169,8 +164,6 @@ public partial class GameDataManager : Node
                                 if (itemResource != null)
                                 {
                                     _inventory.Add(itemResource);
-                                    typeCount++;
-                                    totalItems++;
                                 }
                                 else
                                 {
