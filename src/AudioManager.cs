@@ -695,13 +695,11 @@ public partial class AudioManager : Node
     // Helper method for other systems to notify AudioManager of player recreation
     public void OnPlayerRecreated(CharacterBody2D newPlayer)
     {
-        // Store as Node2D for AudioListener compatibility
-        Godot.Node2D node2D = newPlayer;
-        if (node2D != null)
+        if (newPlayer != null)
         {
             // Clear old listener first
             audioListener = null;
-            audioListener = node2D;
+            audioListener = newPlayer;
         }
         else
         {
