@@ -82,12 +82,12 @@ public partial class AttributeSystemIntegrator : Node
         // Refreshing first makes the HP and attack read below reflect current data rather than
         // stale values.
         PlayerAttributeManager.Instance.RefreshAttributes();
-        float currentHP = PlayerAttributeManager.Instance.GetCurrentMaxHP();
+        float currentMaxHP = PlayerAttributeManager.Instance.GetCurrentMaxHP();
         float currentAttack = PlayerAttributeManager.Instance.GetCurrentAttack();
-        GD.Print($"AttributeSystemIntegrator: PlayerAttributeManager initialized - HP: {currentHP}, Attack: {currentAttack}");
+        GD.Print($"AttributeSystemIntegrator: PlayerAttributeManager initialized - HP: {currentMaxHP}, Attack: {currentAttack}");
 
         // 验证属性是否正确加载
-        if (currentHP <= 0 || currentAttack <= 0)
+        if (currentMaxHP <= 0 || currentAttack <= 0)
         {
             GD.PrintErr("AttributeSystemIntegrator: Invalid attribute values detected, attempting reload...");
             // Deferred rather than called directly, giving other nodes a frame step to finish
