@@ -744,17 +744,17 @@ public partial class GameStateManager : Node
         try
         {
             // 使用C#脚本创建玩家
-            var playerScript = new Player(); // 不使用GD.Load加载
+            var newPlayer = new Player(); // 不使用GD.Load加载
             // Unlike the scene path, this player gets no camera, group or notifications, so HUD
             // and spawner are not reconnected.
-            playerScript.Name = "Player";
-            playerScript.GlobalPosition = InitialPlayerPosition;
+            newPlayer.Name = "Player";
+            newPlayer.GlobalPosition = InitialPlayerPosition;
 
             var sceneRoot = GetTree().CurrentScene ?? GetTree().Root;
-            sceneRoot.AddChild(playerScript);
+            sceneRoot.AddChild(newPlayer);
 
             GD.Print($"New programmatic player created at position: {InitialPlayerPosition}");
-            return playerScript;
+            return newPlayer;
         }
         catch (System.Exception e)
         {
