@@ -183,7 +183,7 @@ public partial class CombatSystem : Node
     /// </summary>
     private float GetEntityAttack(Node entity)
     {
-        if (entity is Player player)
+        if (entity is Player)
         {
             // 从玩家属性管理器获取属性
             return PlayerAttributeManager.Instance?.GetCurrentAttack() ?? 10f;
@@ -200,7 +200,7 @@ public partial class CombatSystem : Node
     /// </summary>
     private float GetEntityDefense(Node entity)
     {
-        if (entity is Player player)
+        if (entity is Player)
         {
             // 从玩家属性管理器获取属性
             return PlayerAttributeManager.Instance?.GetCurrentDefense() ?? 5f;
@@ -217,7 +217,7 @@ public partial class CombatSystem : Node
     /// </summary>
     private float GetEntityCriticalRate(Node entity)
     {
-        if (entity is Player player)
+        if (entity is Player)
         {
             // 从玩家属性管理器获取属性
             return PlayerAttributeManager.Instance?.GetCurrentCriticalRate() ?? 5f;
@@ -230,7 +230,7 @@ public partial class CombatSystem : Node
     /// </summary>
     private float GetEntityCriticalDamage(Node entity)
     {
-        if (entity is Player player)
+        if (entity is Player)
         {
             // 从玩家属性管理器获取属性
             return PlayerAttributeManager.Instance?.GetCurrentCriticalDamage() ?? 150f;
@@ -351,7 +351,7 @@ public partial class CombatSystem : Node
     /// </summary>
     private float GetEntityMaxHP(Node entity)
     {
-        if (entity is Player player)
+        if (entity is Player)
         {
             // 从玩家属性管理器获取属性
             return PlayerAttributeManager.Instance?.GetCurrentHP() ?? 100f;
@@ -384,9 +384,9 @@ public partial class CombatSystem : Node
                 UpdatePlayerHealthHUD(healthComponent.GetCurrentHealth(), healthComponent.GetMaxHealth());
                 
                 // 播放玩家受击音效
-                if (AudioManager.Instance != null && target is Node2D playerNode)
+                if (AudioManager.Instance != null)
                 {
-                    AudioManager.Instance.PlaySFX("player_hurt", playerNode.GlobalPosition, 1.0f);
+                    AudioManager.Instance.PlaySFX("player_hurt", player.GlobalPosition, 1.0f);
                 }
             }
             else
@@ -399,9 +399,9 @@ public partial class CombatSystem : Node
             enemy.TakeDamage(damage);
             
             // 播放敌人受击音效
-            if (AudioManager.Instance != null && target is Node2D enemyNode)
+            if (AudioManager.Instance != null)
             {
-                AudioManager.Instance.PlaySFX("monster_hurt", enemyNode.GlobalPosition, 1.0f);
+                AudioManager.Instance.PlaySFX("monster_hurt", enemy.GlobalPosition, 1.0f);
             }
         }
     }
