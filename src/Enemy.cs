@@ -250,7 +250,6 @@ public partial class Enemy : CharacterBody2D
 
 	private void DelayedConnectToSpawner()
 	{
-		var spawner = EnemySpawner.Instance;
 	}
 
 	public override void _PhysicsProcess(double delta)
@@ -342,7 +341,7 @@ public partial class Enemy : CharacterBody2D
 			}
 		}
 
-		// Additional safety check - check if player is still valid
+		// Check if player is still valid
 		if (!GodotObject.IsInstanceValid(targetPlayer) || targetPlayer.IsQueuedForDeletion())
 		{
 			targetPlayer = null;
@@ -391,7 +390,7 @@ public partial class Enemy : CharacterBody2D
 			return;
 		}
 
-		// Additional safety check - check if player is still valid
+		// Check if player is still valid
 		if (!GodotObject.IsInstanceValid(targetPlayer) || targetPlayer.IsQueuedForDeletion())
 		{
 			targetPlayer = null;
