@@ -12,7 +12,6 @@ public partial class Pickup : Area2D
         // itemResource are set.
         sprite2D = GetNode<Sprite2D>("Sprite2D");
 
-        // Add null check before accessing ItemIcon
         if (inventoryItemResource != null && inventoryItemResource.itemResource != null)
         {
             sprite2D.Texture = inventoryItemResource.itemResource.ItemIcon;

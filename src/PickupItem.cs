@@ -79,7 +79,7 @@ public partial class PickupItem : Area2D
     /// </summary>
     private void UpdateAppearance()
     {
-        // 简化：直接修改sprite颜色
+        // 直接修改sprite颜色
         if (sprite != null)
         {
             switch (pickupType)

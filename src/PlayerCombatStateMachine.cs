@@ -122,7 +122,7 @@ public partial class PlayerCombatStateMachine : Node
         UpdateStateMachine((float)delta);
         // On melee weapons this redraws the pose from stateDuration, overwriting what the state
         // update drew from its own phase time in the same frame.
-        UpdateWeaponVisuals((float)delta); // 不需要传递 player 参数
+        UpdateWeaponVisuals((float)delta);
         HandleInput();
         UpdateComboSystem((float)delta);
     }
