@@ -37,12 +37,12 @@ public partial class GemShopItem : Control
         CustomMinimumSize = new Vector2(200, 180);
         
         // Create a full-size Control for the layout
-        var vbox = new Control();
-        AddChild(vbox);
-        vbox.AnchorLeft = 0;
-        vbox.AnchorTop = 0;
-        vbox.AnchorRight = 1;
-        vbox.AnchorBottom = 1;
+        var layout = new Control();
+        AddChild(layout);
+        layout.AnchorLeft = 0;
+        layout.AnchorTop = 0;
+        layout.AnchorRight = 1;
+        layout.AnchorBottom = 1;
         
         // Gem icon
         gemIcon = new TextureRect();
@@ -68,7 +68,7 @@ public partial class GemShopItem : Control
             gemIcon.Texture = texture;
         }
         
-        vbox.AddChild(gemIcon);
+        layout.AddChild(gemIcon);
         
         // Gem amount label
         gemAmountLabel = new Label();
@@ -78,7 +78,7 @@ public partial class GemShopItem : Control
         gemAmountLabel.AnchorBottom = 0.35f;
         gemAmountLabel.HorizontalAlignment = HorizontalAlignment.Center;
         gemAmountLabel.VerticalAlignment = VerticalAlignment.Center;
-        vbox.AddChild(gemAmountLabel);
+        layout.AddChild(gemAmountLabel);
         
         // Price label
         priceLabel = new Label();
@@ -89,7 +89,7 @@ public partial class GemShopItem : Control
         priceLabel.HorizontalAlignment = HorizontalAlignment.Center;
         priceLabel.VerticalAlignment = VerticalAlignment.Center;
         priceLabel.AddThemeColorOverride("font_color", Colors.Yellow);
-        vbox.AddChild(priceLabel);
+        layout.AddChild(priceLabel);
         
         // Quantity selector
         var quantityText = new Label();
@@ -100,7 +100,7 @@ public partial class GemShopItem : Control
         quantityText.AnchorBottom = 0.65f;
         quantityText.HorizontalAlignment = HorizontalAlignment.Center;
         quantityText.VerticalAlignment = VerticalAlignment.Center;
-        vbox.AddChild(quantityText);
+        layout.AddChild(quantityText);
         
         decreaseButton = new Button();
         decreaseButton.Text = "-";
@@ -117,7 +117,7 @@ public partial class GemShopItem : Control
         decreaseStyleBox.CornerRadiusBottomLeft = 5;
         decreaseStyleBox.CornerRadiusBottomRight = 5;
         decreaseButton.AddThemeStyleboxOverride("normal", decreaseStyleBox);
-        vbox.AddChild(decreaseButton);
+        layout.AddChild(decreaseButton);
         
         quantityLabel = new Label();
         quantityLabel.Text = "1";
@@ -127,7 +127,7 @@ public partial class GemShopItem : Control
         quantityLabel.AnchorBottom = 0.65f;
         quantityLabel.HorizontalAlignment = HorizontalAlignment.Center;
         quantityLabel.VerticalAlignment = VerticalAlignment.Center;
-        vbox.AddChild(quantityLabel);
+        layout.AddChild(quantityLabel);
         
         increaseButton = new Button();
         increaseButton.Text = "+";
@@ -144,7 +144,7 @@ public partial class GemShopItem : Control
         increaseStyleBox.CornerRadiusBottomLeft = 5;
         increaseStyleBox.CornerRadiusBottomRight = 5;
         increaseButton.AddThemeStyleboxOverride("normal", increaseStyleBox);
-        vbox.AddChild(increaseButton);
+        layout.AddChild(increaseButton);
         
         // Buy button
         buyButton = new Button();
@@ -182,7 +182,7 @@ public partial class GemShopItem : Control
         buyHoverStyleBox.BorderWidthBottom = 1;
         buyButton.AddThemeStyleboxOverride("hover", buyHoverStyleBox);
         
-        vbox.AddChild(buyButton);
+        layout.AddChild(buyButton);
         
         // Apply style to the shop item
         var styleBox = new StyleBoxFlat();
